@@ -39,7 +39,7 @@ class LicenseReader
 
 		// The license must still be known to the resolver, otherwise the reader reports no
 		// license.
-		var license = _licenseResolver(key.Primary, key.Secondary);
+		var license = _licenseResolver.Resolve(key.Primary, key.Secondary);
 		if (license is null)
 		{
 			return null;

@@ -18,7 +18,7 @@ class LicenseWriter
 		// Only evaluation keys are checked with the resolver, so a None token is always saved.
 		if (key.Kind == LicenseKind.EvaluationProfessional)
 		{
-			var license = _licenseResolver(key.Primary, key.Secondary);
+			var license = _licenseResolver.Resolve(key.Primary, key.Secondary);
 
 			if (license is null)
 			{

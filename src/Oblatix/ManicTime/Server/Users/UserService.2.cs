@@ -54,7 +54,7 @@ namespace Oblatix.ManicTime.Server.Users
             {
                 throw new UserNotFoundException();
             }
-            await _userDatabase.SaveAsync(user.Update(email, user.Name, email).ResetPasswordHard(user.Password, TripleDesCipher.SetKeyProvider(_tokenGenerator.Generate()), TripleDesCipher.SetKeyProvider(_tokenGenerator.Generate())), CancellationToken.None);
+            await _userDatabase.SaveAsync(user.Update(email, user.DisplayName, email).ResetPasswordHard(user.Password, TripleDesCipher.Encrypt(_tokenGenerator.Generate()), TripleDesCipher.Encrypt(_tokenGenerator.Generate())), CancellationToken.None);
             _logger.LogInformation($"User updated: {user.UserId},{user.UserKey},{user.Username}");
         }
     }

@@ -35,7 +35,7 @@ public partial class UserService : IUserService {
         await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
 
         // References are cleaned up only after the deleted state has been saved.
-        await RemoveAllUserReferencesAsync(userId, cancellationToken).ConfigureAwait(false);
+        await RemoveAllUserReferences(userId, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<ServerUser?> Deactivate(ServerUser serverUser, CancellationToken cancellationToken) {
@@ -92,20 +92,6 @@ public partial class UserService : IUserService {
                 // authored no ranges writes nothing to the settings.
                 await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
             }
-        }
-    }
-
-    async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken) {
-        // When a user is deleted, their timelines must be deleted.
-
-        var timelines = (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false))
-            .Where(timeline => timeline.UserId == userId);
-
-        // Timelines are deleted one at a time; if one deletion throws, the remaining timelines are
-        // left in place.
-        foreach (var timeline in timelines) {
-            await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser", null, cancellationToken)
-                .ConfigureAwait(false);
         }
     }
 }

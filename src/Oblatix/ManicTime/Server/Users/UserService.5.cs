@@ -49,7 +49,7 @@ public partial class UserService : IUserService
             // username differs.
             if (serverUser.Username != (userSource.Username ?? ""))
             {
-                serverUser = await _userDatabase.SaveAsync(serverUser.Update(userSource.Username ?? "", serverUser.Name, serverUser.UserKey), cancellationToken).ConfigureAwait(false);
+                serverUser = await _userDatabase.SaveAsync(serverUser.Update(userSource.Username ?? "", serverUser.DisplayName, serverUser.UserKey), cancellationToken).ConfigureAwait(false);
             }
 
             return new GetOrCreateUserResult(serverUser, true);
@@ -75,10 +75,10 @@ public partial class UserService : IUserService
 
     public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken)
     {
-        var license = _licenseReader.ekv();
+        var license = _licenseReader.ReadLicense();
         var users   = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);
         // With no license the limit is 1. So 0 active users lets the first one stay active, and 1
         // archives the next.
-        return users.Length < (license?.Screenshots.mes ?? 1);
+        return users.Length < (license?.Screenshots.Limit ?? 1);
     }
 }

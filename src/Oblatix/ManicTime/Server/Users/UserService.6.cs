@@ -47,7 +47,7 @@ namespace Oblatix.ManicTime.Server.Users
 
         foreach (var user in users.Where(a => a.Deleted))
         {
-          await RemoveAllUserReferencesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+          await RemoveAllUserReferences(user.UserId, cancellationToken).ConfigureAwait(false);
         }
       }
     }

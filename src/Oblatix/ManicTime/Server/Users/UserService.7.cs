@@ -44,7 +44,7 @@ namespace Oblatix.ManicTime.Server.Users
                     }
                 }
 
-                await DeleteCustomWorkTimeSettingsAsync(userId, cancellationToken).ConfigureAwait(false);
+                await CleanupUserSettingsAsync(userId, cancellationToken).ConfigureAwait(false);
 
                 // Screenshots are keyed by the user id as a string.
                 await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(userId.ToString(),

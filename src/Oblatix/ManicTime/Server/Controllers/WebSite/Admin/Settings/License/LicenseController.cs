@@ -69,7 +69,7 @@ public class LicenseController : Controller
 
         // Name and key are trimmed, so pasted surrounding whitespace does not change the result. A
         // null stays null.
-        var licenseInfo = _licenseDataProvider.GetLicenseInfo(licenseName?.Trim(), licenseKey?.Trim());
+        var licenseInfo = _licenseDataProvider.Resolve(licenseName?.Trim(), licenseKey?.Trim());
         if (licenseInfo == null)
             return LicenseCheckResult.InvalidLicenseKey;
 

@@ -1,0 +1,14 @@
+using Oblatix.ManicTime.Server.ClientSettings;
+
+namespace Oblatix.ManicTime.Shared.AppSettings;
+
+public static class ClientSettingsExtensions
+{
+    private const string Key = "clientSettings";
+
+    public static ServerClientSettings GetClientSettings(this IAppSettingsReader settings)
+        => settings.Get<ServerClientSettings>(Key) ?? new ServerClientSettings((string?)null);
+
+    public static void SetClientSettings(this AppSettingsUpdater updater, ServerClientSettings clientSettings)
+        => updater.Set(Key, clientSettings);
+}

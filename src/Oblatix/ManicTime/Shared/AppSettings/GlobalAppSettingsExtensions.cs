@@ -1,0 +1,20 @@
+namespace Oblatix.ManicTime.Shared.AppSettings;
+
+/// <summary>
+/// Typed readers over the settings; each gives the default that its callers imply when the key is
+/// missing.
+/// </summary>
+public static class GlobalAppSettingsExtensions
+{
+    public static string DataDir(this IAppSettingsReader settings)
+        => Path.GetFullPath(settings.Get<string>("paths.dataDir") ?? Path.Combine(AppContext.BaseDirectory, "Data"));
+
+    public static string LogsDir(this IAppSettingsReader settings)
+        => Path.GetFullPath(settings.Get<string>("paths.logsDir") ?? Path.Combine(settings.DataDir(), "Logs"));
+
+    public static DateTime? MinActivityDate(this IAppSettingsReader settings)
+        => settings.Get<DateTime?>("general.minActivityDate");
+
+    public static string AuthenticationType(this IAppSettingsReader settings)
+        => settings.Get<string>("authentication.type") ?? "ManicTime";
+}

@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Shared.ConsoleWriting;
+
+public enum ConsoleWriterEntryType
+{
+    Information,
+    Warning,
+    Error
+}
