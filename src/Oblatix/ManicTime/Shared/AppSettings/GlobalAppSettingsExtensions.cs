@@ -1,3 +1,5 @@
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete.DeploymentFile;
+
 namespace Oblatix.ManicTime.Shared.AppSettings;
 
 /// <summary>
@@ -17,4 +19,22 @@ public static class GlobalAppSettingsExtensions
 
     public static string AuthenticationType(this IAppSettingsReader settings)
         => settings.Get<string>("authentication.type") ?? "ManicTime";
+
+    /// <summary>
+    /// The JSON file that the setup page deployed last.
+    /// </summary>
+    public static DeploymentFileDto? GetDeploymentContent(this IAppSettingsReader settings)
+        => settings.Get<DeploymentFileDto>("setup.deploymentContent");
+
+    public static void SetDeploymentContent(this AppSettingsUpdater updater, DeploymentFileDto deploymentContent)
+        => updater.Set("setup.deploymentContent", deploymentContent);
+
+    /// <summary>
+    /// The JSON file that the obsolete setup page deployed last.
+    /// </summary>
+    public static JsonDeploymentFile? GetDeploymentFile(this IAppSettingsReader settings)
+        => settings.Get<JsonDeploymentFile>("setup.deploymentFile");
+
+    public static void SetDeploymentFile(this AppSettingsUpdater updater, JsonDeploymentFile deploymentFile)
+        => updater.Set("setup.deploymentFile", deploymentFile);
 }

@@ -77,7 +77,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup {
                     return ClientValidStatus.Invalid;
 
                 if (!updateClientPassword) {
-                    var deploymentFile = GlobalAppSettingsExtensions.GetDeploymentFile(snapshot);
+                    var deploymentFile = GlobalAppSettingsExtensions.GetDeploymentContent(snapshot);
 
                     DeploymentFileHelper.FixOldDeployedFile(deploymentFile, false);
 

@@ -282,7 +282,7 @@ public class SetupObsoleteController : Controller
             {
                 newDeploymentFile.Server.Password = string.IsNullOrEmpty(newDeploymentFile.Server.Username)
                     ? null
-                    : currentDeploymentFile?.Server.Password;
+                    : currentDeploymentFile?.Server?.Password;
             }
         }
 

@@ -1,0 +1,10 @@
+namespace Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
+
+public class TrackingListsDto
+{
+    public bool IncludeChildProcesses { get; set; }
+    public string[]? ProcessWhitelist { get; set; }
+    public string[]? ProcessBlacklist { get; set; }
+    public string[]? WebsiteWhitelist { get; set; }
+    public string[]? WebsiteBlacklist { get; set; }
+}
