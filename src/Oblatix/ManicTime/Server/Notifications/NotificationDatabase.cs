@@ -165,8 +165,8 @@ public class NotificationDatabase :
             // Store for subscriptions
             NotificationSaved[] notificationsSaved = notificationsAfter
                 .Select(a => new NotificationSaved(
-                    before: notificationsBefore.GetValueOrDefault(a.Id),
-                    after: a))
+                    notificationBeforeSave: notificationsBefore.GetValueOrDefault(a.Id),
+                    notificationAfterSave: a))
                 .ToArray();
             // Published after the lock is released so subscribers cannot stall other saves; a
             // created notification has a null "before".

@@ -1,4 +1,9 @@
 using Autofac;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.WorkFreeDays;
+using Oblatix.ManicTime.Shared.DocumentDb;
 
 namespace Oblatix.ManicTime.Server.Web;
 
@@ -9,5 +14,13 @@ public class WebModule : Module
 {
     protected override void Load(ContainerBuilder builder)
     {
+        // Storage
+        builder.RegisterType<LeaveDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
+        builder.RegisterType<LeaveTypeDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
+        builder.RegisterType<WorkFreeDaysService>().AsSelf().As<IDocumentDatabase>().SingleInstance();
+        builder.RegisterType<ServerRoleDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
+        builder.RegisterType<LeaveService>().SingleInstance();
+        builder.RegisterType<NotificationsSavedSubject>().As<IObserver<Shared.Invoicing.NotificationsSaved>, IObservable<Shared.Invoicing.NotificationsSaved>>().SingleInstance();
+        builder.RegisterType<ErrorHelper>().SingleInstance();
     }
 }

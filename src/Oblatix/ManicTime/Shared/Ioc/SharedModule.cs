@@ -1,4 +1,12 @@
 using Autofac;
+using Microsoft.AspNetCore.Http;
+using Oblatix.ManicTime.Shared.Data.Sqlite;
+using Oblatix.ManicTime.Shared.Data.Users;
+using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Shared.Ioc;
 
@@ -9,5 +17,21 @@ public class SharedModule : Module
 {
     protected override void Load(ContainerBuilder builder)
     {
+        // Storage
+        builder.RegisterType<ServerDatabase>().SingleInstance();
+        builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
+        builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+        builder.RegisterType<DocumentDatabaseWithCachingFactory>().SingleInstance();
+        builder.RegisterType<TeamDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
+        builder.RegisterType<HttpContextAccessor>().As<IHttpContextAccessor>().SingleInstance();
+        builder.RegisterType<TenantAccessor>().SingleInstance();
+        builder.RegisterType<TenantScopeFactory>().SingleInstance();
+        builder.RegisterBuildCallback(scope =>
+        {
+            foreach (var documentDatabase in scope.Resolve<IEnumerable<IDocumentDatabase>>())
+            {
+                documentDatabase.Configure();
+            }
+        });
     }
 }

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.WorkFreeDays;
+
+public record WorkFreeDay(DateOnly Date, string? Name);

@@ -1,0 +1,19 @@
+namespace Oblatix.ManicTime.Shared.DocumentDb;
+
+public enum DocumentDatabaseBatchCommandType
+{
+    Create,
+    Update,
+    Delete
+}
+
+public record DocumentDatabaseBatchCommand<T>(DocumentDatabaseBatchCommandType Type, T Document);
+
+public static class DocumentDatabaseBatchCommand
+{
+    public static DocumentDatabaseBatchCommand<T> Create<T>(T document) => new(DocumentDatabaseBatchCommandType.Create, document);
+
+    public static DocumentDatabaseBatchCommand<T> Update<T>(T document) => new(DocumentDatabaseBatchCommandType.Update, document);
+
+    public static DocumentDatabaseBatchCommand<T> Delete<T>(T document) => new(DocumentDatabaseBatchCommandType.Delete, document);
+}
