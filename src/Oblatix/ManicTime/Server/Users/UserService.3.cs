@@ -5,12 +5,8 @@ using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.CommentRules;
-using Oblatix.ManicTime.Shared.Groups;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Services;
 using Oblatix.ManicTime.Shared.Timelines;
-using Oblatix.ManicTime.Shared.TimelineTags;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users;

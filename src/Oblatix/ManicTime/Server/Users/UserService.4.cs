@@ -1,13 +1,9 @@
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
-using Oblatix.ManicTime.Server.Maintenance;
-using Oblatix.ManicTime.Server.System;
-using Oblatix.ManicTime.Server.Timeline.Dto;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Users;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,11 +1,6 @@
 using Autofac;
 using Oblatix.ManicTime.Server.AppSettings;
-using Oblatix.ManicTime.Server.Authorization;
-using Oblatix.ManicTime.Server.Hash;
-using Oblatix.ManicTime.Server.Logging;
-using Oblatix.ManicTime.Server.Web.Api.Users.Dto;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Hash;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;

@@ -1,8 +1,8 @@
 using Oblatix.ManicTime.Server.ClientSettings;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Utils;
 
 using Microsoft.Extensions.Hosting;
 

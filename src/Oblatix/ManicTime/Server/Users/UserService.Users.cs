@@ -1,10 +1,11 @@
-using Oblatix.ManicTime.Server.Certificates;
+using Microsoft.Data.Sqlite;
+using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Data.Group;
-using Oblatix.ManicTime.Shared.Data.ServerDatabase;
 using Oblatix.ManicTime.Shared.Data.Sqlite;
 using Oblatix.ManicTime.Shared.Data.Users;
+using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
 using System;
 using System.Collections.Generic;
@@ -225,5 +226,42 @@ DELETE FROM dbo.Timelines WHERE UserId = @userId;";
 
             return ret;
         }
+
+        private SqliteConnection _connection;
+
+        /// <summary>
+        /// The server database, opened on first use and kept open for the service's lifetime.
+        /// </summary>
+        private SqliteConnection conn => _connection ??= new ServerDatabase(_globalAppSettings).Open();
+
+        /// <summary>
+        /// User 1 is the primary administrator; other users have the strongest level that their
+        /// server roles give.
+        /// </summary>
+        private async Task<UserPrivilegeLevel> GetUserPrivilegeLevelAsync(int userId, CancellationToken cancellationToken)
+        {
+            if (userId == 1)
+            {
+                return UserPrivilegeLevel.Administrator;
+            }
+
+            var operations = (await _serverRoleDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
+                .Where(a => a.UserIds.Contains(userId))
+                .SelectMany(a => a.Operations)
+                .ToArray();
+            return operations.Contains(Operation.EditSettings) ? UserPrivilegeLevel.Administrator
+                : operations.Contains(Operation.ManageUsers) ? UserPrivilegeLevel.Manager
+                : UserPrivilegeLevel.User;
+        }
+
+        private async Task<TeamGroup[]> GetGroupsAsync(CancellationToken cancellationToken)
+        {
+            var teams = await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
+            return teams
+                .Select(a => new TeamGroup(a.Id, a.Members.Select(m => m.UserId).ToArray(), a.Members.Select(m => new TeamGroupUser(m.UserId, m.Role)).ToArray()))
+                .ToArray();
+        }
+
+        private static IEnumerable<ServerUserOperation> GetDefaultUserOperations() => UserAllowedOperationsBuilder.DefaultOperations;
     }
 }

@@ -1,5 +1,4 @@
 using System.Runtime.Versioning;
-using Oblatix.ManicTime.Dtos.Users;
 using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.ClientSettings;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
@@ -7,11 +6,9 @@ using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
-using Oblatix.ManicTime.Server.Users.Dto;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.Multitenancy;
-using Oblatix.ManicTime.Shared.Nullability;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;

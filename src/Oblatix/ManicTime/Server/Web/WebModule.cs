@@ -1,7 +1,10 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared.DocumentDb;
 
@@ -22,5 +25,11 @@ public class WebModule : Module
         builder.RegisterType<LeaveService>().SingleInstance();
         builder.RegisterType<NotificationsSavedSubject>().As<IObserver<Shared.Invoicing.NotificationsSaved>, IObservable<Shared.Invoicing.NotificationsSaved>>().SingleInstance();
         builder.RegisterType<ErrorHelper>().SingleInstance();
+
+        // Users
+        builder.RegisterType<UserService>().AsSelf().As<IUserService>().SingleInstance();
+        builder.RegisterType<PasswordHasher>().SingleInstance();
+        builder.RegisterType<TokenGenerator>().SingleInstance();
+        builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
     }
 }

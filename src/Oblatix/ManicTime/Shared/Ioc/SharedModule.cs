@@ -26,6 +26,10 @@ public class SharedModule : Module
         builder.RegisterType<HttpContextAccessor>().As<IHttpContextAccessor>().SingleInstance();
         builder.RegisterType<TenantAccessor>().SingleInstance();
         builder.RegisterType<TenantScopeFactory>().SingleInstance();
+
+        // Users
+        builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
+
         builder.RegisterBuildCallback(scope =>
         {
             foreach (var documentDatabase in scope.Resolve<IEnumerable<IDocumentDatabase>>())

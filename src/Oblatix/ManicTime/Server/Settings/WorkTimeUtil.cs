@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Settings;
+
+public static class WorkTimeUtil
+{
+    public const string CustomWorkTimeSettingsTableName = "CustomWorkTimeSettings";
+}

@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Server.Users;
+
+public enum UserPrivilegeLevel
+{
+    Administrator,
+    Manager,
+    User
+}

@@ -1,0 +1,5 @@
+using Oblatix.ManicTime.Shared.Teams;
+
+namespace Oblatix.ManicTime.Shared.Data.Group;
+
+public record TeamGroupUser(int UserId, TeamGroupUserRole Roles);
