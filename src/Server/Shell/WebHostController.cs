@@ -42,6 +42,25 @@ namespace Server.Shell
         }
 
         /// <summary>
+        /// Sets the cipher's key material, opens the log, builds the container and the web host,
+        /// then starts the host and the startup services.
+        /// </summary>
+        public void Start(ServerStartupArguments startupArguments, CancellationToken cancellationToken)
+        {
+            var applicationStartTime = DateTimeOffset.Now;
+            KeyMaterial.SetKey();
+            KeyMaterial.SetIv();
+            ApplicationLog.Initialize(_appSettings.GetSnapshotForGlobalScope().LogsDir());
+
+            Initialize<Startup>(applicationStartTime, startupArguments, Array.Empty<Assembly>(), startupArguments.ConfigurationFiles);
+            cancellationToken.ThrowIfCancellationRequested();
+
+            _webHost.Start();
+            _startupServiceController = _serviceLocator.GetInstance<StartupServiceController>();
+            _startupServiceController.StartAllServicesAsync(cancellationToken).Wait(cancellationToken);
+        }
+
+        /// <summary>
         /// Each step runs in its own ExecuteAndLogError so a failure in one is logged and the later
         /// steps still run; the stopped message is written even if profiling shutdown throws.
         /// </summary>

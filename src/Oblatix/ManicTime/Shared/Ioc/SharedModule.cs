@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace Oblatix.ManicTime.Shared.Ioc;
 
@@ -9,5 +10,7 @@ public class SharedModule : Module
 {
     protected override void Load(ContainerBuilder builder)
     {
+        // Host: starts and stops the registered startup services.
+        builder.RegisterType<StartupServiceController>().SingleInstance();
     }
 }

@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Server.Host;
+
+public enum HttpRequestType
+{
+    Api,
+    Js,
+    Other
+}

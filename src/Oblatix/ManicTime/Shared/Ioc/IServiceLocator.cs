@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared.Ioc;
+
+public interface IServiceLocator
+{
+    T GetInstance<T>();
+}

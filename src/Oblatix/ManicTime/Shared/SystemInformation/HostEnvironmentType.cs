@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.SystemInformation;
+
+public enum HostEnvironmentType
+{
+    Console,
+    WindowsService
+}

@@ -1,0 +1,26 @@
+using System;
+using System.IO;
+using System.Linq;
+
+namespace Server.Shell
+{
+    /// <summary>
+    /// The command line: the settings file is the first argument, else settings.json in the
+    /// program's folder. An appsettings.json beside the settings file, when there is one, is the
+    /// web host's configuration.
+    /// </summary>
+    public class ServerStartupArguments
+    {
+        public ServerStartupArguments(string[] args)
+        {
+            Args = args ?? Array.Empty<string>();
+            SettingsFilePath = Path.GetFullPath(Args.FirstOrDefault() ?? Path.Combine(AppContext.BaseDirectory, "settings.json"));
+        }
+
+        public string[] Args { get; }
+
+        public string SettingsFilePath { get; }
+
+        public string[] ConfigurationFiles => new[] { Path.Combine(Path.GetDirectoryName(SettingsFilePath)!, "appsettings.json") };
+    }
+}
