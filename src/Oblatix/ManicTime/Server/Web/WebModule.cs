@@ -1,8 +1,12 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server.Host;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.WorkFreeDays;
+using Oblatix.ManicTime.Shared.DocumentDb;
 
 namespace Oblatix.ManicTime.Server.Web;
 
@@ -17,9 +21,17 @@ public class WebModule : Module
         builder.RegisterType<KestrelWebHost>().As<IWebHost>().SingleInstance();
         builder.RegisterType<RequestStore>().InstancePerLifetimeScope();
         builder.RegisterType<UrlHelper>();
-        builder.RegisterType<HttpContextAccessor>().As<IHttpContextAccessor>().SingleInstance();
         builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>();
         builder.RegisterInstance(LoggerFactory.Create(logging => logging.AddConsole())).As<ILoggerFactory>();
         builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
+
+        // Storage
+        builder.RegisterType<LeaveDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
+        builder.RegisterType<LeaveTypeDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
+        builder.RegisterType<WorkFreeDaysService>().AsSelf().As<IDocumentDatabase>().SingleInstance();
+        builder.RegisterType<ServerRoleDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
+        builder.RegisterType<LeaveService>().SingleInstance();
+        builder.RegisterType<NotificationsSavedSubject>().As<IObserver<Shared.Invoicing.NotificationsSaved>, IObservable<Shared.Invoicing.NotificationsSaved>>().SingleInstance();
+        builder.RegisterType<ErrorHelper>().SingleInstance();
     }
 }
