@@ -33,6 +33,8 @@ namespace Server.Shell
         private IWebHost _webHost;
         private StartupServiceController _startupServiceController;
 
+        internal IServiceLocator ServiceLocator => _serviceLocator;
+
         public WebHostController(
             GlobalAppSettings appSettings, 
             Func<TimeSpan> getAppTime)

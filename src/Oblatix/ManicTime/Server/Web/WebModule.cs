@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared.DocumentDb;
@@ -17,9 +18,11 @@ public class WebModule : Module
 {
     protected override void Load(ContainerBuilder builder)
     {
-        // Host: the web host, the request's store, links, and what the root gives outside requests.
+        // Host: the web host, the request's store and authorizer, links, and what the root gives
+        // outside requests.
         builder.RegisterType<KestrelWebHost>().As<IWebHost>().SingleInstance();
         builder.RegisterType<RequestStore>().InstancePerLifetimeScope();
+        builder.RegisterType<Authorizer>().As<IAuthorizer>().InstancePerLifetimeScope();
         builder.RegisterType<UrlHelper>();
         builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>();
         builder.RegisterInstance(LoggerFactory.Create(logging => logging.AddConsole())).As<ILoggerFactory>();
