@@ -13,11 +13,8 @@ namespace Server.Shell
     {
         public ServerStartupArguments(string[] args)
         {
-            Args = args ?? Array.Empty<string>();
-            SettingsFilePath = Path.GetFullPath(Args.FirstOrDefault() ?? Path.Combine(AppContext.BaseDirectory, "settings.json"));
+            SettingsFilePath = Path.GetFullPath(args.FirstOrDefault() ?? Path.Combine(AppContext.BaseDirectory, "settings.json"));
         }
-
-        public string[] Args { get; }
 
         public string SettingsFilePath { get; }
 
