@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
@@ -8,6 +9,8 @@ using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.AppSettings;
 using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.Links;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Users;
@@ -30,6 +33,36 @@ public class HostTests
         var log = File.ReadAllText(Path.Combine(logsDir, "server.log"));
         Assert.Contains("Application started", log);
         Assert.Contains("Host environment type: Console", log);
+    }
+
+    [Fact]
+    public async Task SignInGetsOrCreatesTheUserAndArchivesPastTheLicenceLimit()
+    {
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _server.Client(null).GetAsync("ui-api/license")).StatusCode);
+
+        await _server.Client("host-second").GetAsync("");
+
+        var users = await _server.Services.GetInstance<IUserDatabase>().GetAllUsersAsync();
+        Assert.Equal(ServerFixture.Admin, users.Single(u => u.UserId == 1).Username);
+        Assert.True(users.Single(u => u.Username == "host-second").Archived);
+        Assert.Equal(HttpStatusCode.Forbidden, (await _server.Client("host-second").PostAsync("ui-api/license",
+            new StringContent("{}", Encoding.UTF8, "application/json"))).StatusCode);
+    }
+
+    [Fact]
+    public async Task TheFirstUserMayDoAllButModifyNotAllowedOthersWhatTheirRolesGive()
+    {
+        var roles = _server.Services.GetInstance<ServerRoleDatabase>();
+        var role = await roles.SaveAsync(new ServerRole(0, "host-role", new[] { 1001 }, new[] { Operation.ManageUsers }));
+        Authorizer For(int userId) => new(new RequestStore { User = new ServerUser { UserId = userId } }, roles);
+
+        Assert.True(await For(1).IsAuthorizedAsync(Operation.EditSettings));
+        Assert.False(await For(1).IsAuthorizedAsync(Operation.ModifyNotAllowed));
+        Assert.True(await For(1001).IsAuthorizedAsync(Operation.ManageUsers));
+        Assert.False(await For(1001).IsAuthorizedAsync(Operation.EditSettings));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => For(1002).AssertAuthorizationAsync(Operation.ManageUsers));
+
+        await roles.DeleteAsync(new[] { role });
     }
 
     [Fact]

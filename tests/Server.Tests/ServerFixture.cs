@@ -10,6 +10,10 @@ using Oblatix.ManicTime.Shared.Ioc;
 using Server.Shell;
 using Xunit;
 
+// The program keeps static state (the cipher's key, the log file), which its start sets: tests run
+// one after another so that none sees another's.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Server.Tests;
 
 [CollectionDefinition("server")] public class ServerCollection : ICollectionFixture<ServerFixture> { }
