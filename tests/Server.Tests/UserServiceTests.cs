@@ -1,7 +1,4 @@
 using System.Collections.ObjectModel;
-using Autofac;
-using Autofac.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.AppSettings;
@@ -20,43 +17,8 @@ using static Oblatix.ManicTime.Server.Users.ServerUserOperation;
 
 namespace Server.Tests;
 
-/// <summary>
-/// The program's container on a temporary data folder and settings file; user 1 is signed in
-/// first, as the server fixture does.
-/// </summary>
-public sealed class UsersContainer : IDisposable
-{
-    private readonly IContainer _container;
-
-    public UsersContainer()
-    {
-        DataDir = Path.Combine(Path.GetTempPath(), "us-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(DataDir);
-        var settingsFile = Path.Combine(DataDir, "settings.json");
-        File.WriteAllText(settingsFile, new JObject { ["Global"] = new JObject { ["paths"] = new JObject { ["dataDir"] = DataDir } } }.ToString());
-        Settings = new GlobalAppSettings(settingsFile, new ServerSettingsScopesAccessor());
-        var builder = new ContainerBuilder();
-        builder.RegisterInstance(Settings);
-        builder.RegisterAssemblyModules(typeof(UserService).Assembly);
-        builder.Populate(new ServiceCollection().AddLogging());
-        _container = builder.Build();
-        TripleDesCipher.SetKeyProvider(Enumerable.Range(1, 24).Select(i => (byte)i).ToArray());
-        TripleDesCipher.SetIvProvider(new byte[8]);
-        Get<IUserService>().GetOrCreateUserAsync(new UserServiceTests.Source("us-admin"), default).GetAwaiter().GetResult();
-    }
-
-    public GlobalAppSettings Settings { get; }
-    public string DataDir { get; }
-    public T Get<T>() => _container.Resolve<T>();
-
-    public void Dispose()
-    {
-        _container.Dispose();
-        Directory.Delete(DataDir, true);
-    }
-}
-
-public class UserServiceTests : IClassFixture<UsersContainer>
+[Collection("server")]
+public class UserServiceTests
 {
     public record Source(string UserKey, string Username) : IUserSource
     {
@@ -66,15 +28,17 @@ public class UserServiceTests : IClassFixture<UsersContainer>
         public Task<UserDetails> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken) => Task.FromResult(new UserDetails(Username + " name", null));
     }
 
-    private readonly UsersContainer _fixture;
+    private readonly ServerFixture _fixture;
     private readonly IUserService _users;
     private readonly IUserDatabase _db;
 
-    public UserServiceTests(UsersContainer fixture)
+    public UserServiceTests(ServerFixture fixture)
     {
+        TripleDesCipher.SetKeyProvider(Enumerable.Range(1, 24).Select(i => (byte)i).ToArray());
+        TripleDesCipher.SetIvProvider(new byte[8]);
         _fixture = fixture;
-        _users = fixture.Get<IUserService>();
-        _db = fixture.Get<IUserDatabase>();
+        _users = fixture.Services.GetInstance<IUserService>();
+        _db = fixture.Services.GetInstance<IUserDatabase>();
     }
 
     private async Task<ServerUser> SourceUser(string name) => (await _users.GetOrCreateUserAsync(new Source(name), default)).ServerUser;
@@ -83,7 +47,7 @@ public class UserServiceTests : IClassFixture<UsersContainer>
 
     private long Sql(string sql, params object[] values)
     {
-        using var connection = _fixture.Get<ServerDatabase>().Open();
+        using var connection = _fixture.Services.GetInstance<ServerDatabase>().Open();
         using var command = connection.CreateCommand();
         command.CommandText = sql;
         for (var i = 0; i < values.Length; i++)
@@ -215,17 +179,17 @@ public class UserServiceTests : IClassFixture<UsersContainer>
         var now = DateTime.UtcNow;
         var timelineA = Sql("INSERT INTO Timelines (TimelineKey, PublishKey, UserId, EnvironmentId, SchemaName) VALUES ('us-del-a1', 'us-del-pa1', @p0, 'e', 's'), ('us-del-a2', 'us-del-pa2', @p0, 'e', 's'), ('us-del-b', 'us-del-pb', @p1, 'e', 's'); SELECT TimelineId FROM Timelines WHERE TimelineKey = 'us-del-a2'", a.UserId, b.UserId);
         Sql("INSERT INTO TeamGroupUserTimelines VALUES (@p0, @p1); INSERT INTO UserOptions (UserId) VALUES (@p1), (@p2)", timelineA, a.UserId, b.UserId);
-        var role = await _fixture.Get<ServerRoleDatabase>().SaveAsync(new ServerRole(0, "us-del", new[] { a.UserId, b.UserId }, new[] { Operation.ManageUsers }));
+        var role = await _fixture.Services.GetInstance<ServerRoleDatabase>().SaveAsync(new ServerRole(0, "us-del", new[] { a.UserId, b.UserId }, new[] { Operation.ManageUsers }));
         foreach (var user in new[] { a, b })
         {
-            await _fixture.Get<LeaveDatabase>().SaveAsync(new Leave(0, user.UserId, 1, new DateOnly(2024, 1, 1), new DateOnly(2024, 1, 2)));
-            await _fixture.Get<NotificationDatabase>().SaveAsync(new[] { new Notification(60000 + user.UserId, user.UserId, "k", "t", "c", "u", true, new ReadOnlyDictionary<string, string>(new Dictionary<string, string>()), now, now, null) }, default);
+            await _fixture.Services.GetInstance<LeaveDatabase>().SaveAsync(new Leave(0, user.UserId, 1, new DateOnly(2024, 1, 1), new DateOnly(2024, 1, 2)));
+            await _fixture.Services.GetInstance<NotificationDatabase>().SaveAsync(new[] { new Notification(60000 + user.UserId, user.UserId, "k", "t", "c", "u", true, new ReadOnlyDictionary<string, string>(new Dictionary<string, string>()), now, now, null) }, default);
             Directory.CreateDirectory(Path.Combine(_fixture.DataDir, "Screenshots", user.UserId.ToString()));
             using var userScope = await _fixture.Settings.GetUpdaterAsync(new[] { new SettingsScope("User", user.UserId.ToString()) }, null);
             userScope.Set("us.value", 1);
             await userScope.CommitAsync();
         }
-        var team = await _fixture.Get<TeamDatabase>().SaveAsync(new Team(0, "us-del", new[] { new TeamMember(a.UserId, TeamGroupUserRole.Member), new TeamMember(b.UserId, TeamGroupUserRole.Member) }));
+        var team = await _fixture.Services.GetInstance<TeamDatabase>().SaveAsync(new Team(0, "us-del", new[] { new TeamMember(a.UserId, TeamGroupUserRole.Member), new TeamMember(b.UserId, TeamGroupUserRole.Member) }));
         using (var updater = await _fixture.Settings.GetUpdaterForGlobalScopeAsync())
         {
             updater.SetWorkTimeCustomWorkTime(updater.GetWorkTimeCustomWorkTime().Concat(new[] { new CustomWorkTimeSetting { UserAdded = a.UserId }, new CustomWorkTimeSetting { UserAdded = b.UserId } }).ToList());
@@ -243,11 +207,11 @@ public class UserServiceTests : IClassFixture<UsersContainer>
         Assert.Equal(b.UserId, Sql("SELECT UserId FROM Timelines WHERE TimelineKey = 'us-del-b'"));
         Assert.Equal(0, Sql("SELECT COUNT(*) FROM UserOptions WHERE UserId = @p0", a.UserId));
         Assert.Equal(1, Sql("SELECT COUNT(*) FROM UserOptions WHERE UserId = @p0", b.UserId));
-        Assert.Equal(new[] { b.UserId }, (await _fixture.Get<ServerRoleDatabase>().GetAllAsync()).Single(r => r.Id == role.Id).UserIds);
-        Assert.Equal(new int?[] { b.UserId }, Of((await _fixture.Get<LeaveDatabase>().GetAllAsync()).Select(l => (int?)l.UserId)));
-        Assert.Equal(new int?[] { b.UserId }, Of((await _fixture.Get<NotificationDatabase>().GetAllAsync(default)).Select(n => (int?)n.UserId)));
+        Assert.Equal(new[] { b.UserId }, (await _fixture.Services.GetInstance<ServerRoleDatabase>().GetAllAsync()).Single(r => r.Id == role.Id).UserIds);
+        Assert.Equal(new int?[] { b.UserId }, Of((await _fixture.Services.GetInstance<LeaveDatabase>().GetAllAsync()).Select(l => (int?)l.UserId)));
+        Assert.Equal(new int?[] { b.UserId }, Of((await _fixture.Services.GetInstance<NotificationDatabase>().GetAllAsync(default)).Select(n => (int?)n.UserId)));
         Assert.Equal(new int?[] { b.UserId }, Of(_fixture.Settings.GetSnapshotForGlobalScope().GetWorkTimeCustomWorkTime().Select(w => w.UserAdded)));
-        Assert.Equal(new[] { b.UserId }, (await _fixture.Get<TeamDatabase>().GetAllAsync()).Single(t => t.Id == team.Id).Members.Select(m => m.UserId));
+        Assert.Equal(new[] { b.UserId }, (await _fixture.Services.GetInstance<TeamDatabase>().GetAllAsync()).Single(t => t.Id == team.Id).Members.Select(m => m.UserId));
         Assert.False(Directory.Exists(Path.Combine(_fixture.DataDir, "Screenshots", a.UserId.ToString())));
         Assert.True(Directory.Exists(Path.Combine(_fixture.DataDir, "Screenshots", b.UserId.ToString())));
         Assert.Equal((0, 1), (ScopeValue(a), ScopeValue(b)));
@@ -274,12 +238,12 @@ public class UserServiceTests : IClassFixture<UsersContainer>
     {
         var deleted = await _db.SaveAsync((await SourceUser("us-gone")).Delete());
         var kept = await SourceUser("us-kept");
-        var team = await _fixture.Get<TeamDatabase>().SaveAsync(new Team(0, "us-gone", new[] { new TeamMember(deleted.UserId, TeamGroupUserRole.Member), new TeamMember(kept.UserId, TeamGroupUserRole.Member) }));
+        var team = await _fixture.Services.GetInstance<TeamDatabase>().SaveAsync(new Team(0, "us-gone", new[] { new TeamMember(deleted.UserId, TeamGroupUserRole.Member), new TeamMember(kept.UserId, TeamGroupUserRole.Member) }));
 
         await _users.RemoveAllDeletedUserReferencesAsync(default);
 
         Assert.Null(await Reload(deleted));
-        Assert.Equal(new[] { kept.UserId }, (await _fixture.Get<TeamDatabase>().GetAllAsync()).Single(t => t.Id == team.Id).Members.Select(m => m.UserId));
+        Assert.Equal(new[] { kept.UserId }, (await _fixture.Services.GetInstance<TeamDatabase>().GetAllAsync()).Single(t => t.Id == team.Id).Members.Select(m => m.UserId));
     }
 
     [Fact]
@@ -312,7 +276,7 @@ public class UserServiceTests : IClassFixture<UsersContainer>
         var manager = await SourceUser("us-ops-manager");
         var plain = await SourceUser("us-ops-user");
         var target = await SourceUser("us-ops-target");
-        await _fixture.Get<ServerRoleDatabase>().SaveAsync(new ServerRole(0, "us-ops", new[] { manager.UserId }, new[] { Operation.ManageUsers }));
+        await _fixture.Services.GetInstance<ServerRoleDatabase>().SaveAsync(new ServerRole(0, "us-ops", new[] { manager.UserId }, new[] { Operation.ManageUsers }));
         var defaults = new[] { User, SingleClickReport, FullReport, SetPassword, ChangeEmail, Delete };
 
         Assert.Equal(defaults.Append(Disable).Append(ChangeGroup).Append(AllowDelete).Append(AllowDisable).ToHashSet(), await _users.GetAllowedOperationsAsync(target, 1));
@@ -322,7 +286,7 @@ public class UserServiceTests : IClassFixture<UsersContainer>
         Assert.Equal(defaults.ToHashSet(), await _users.GetAllowedOperationsAsync(plain, plain.UserId));
         Assert.Empty(await _users.GetAllowedOperationsAsync(target, plain.UserId));
 
-        await _fixture.Get<TeamDatabase>().SaveAsync(new Team(0, "us-ops", new[] { new TeamMember(manager.UserId, TeamGroupUserRole.TeamAdministrator), new TeamMember(target.UserId, TeamGroupUserRole.Member) }));
+        await _fixture.Services.GetInstance<TeamDatabase>().SaveAsync(new Team(0, "us-ops", new[] { new TeamMember(manager.UserId, TeamGroupUserRole.TeamAdministrator), new TeamMember(target.UserId, TeamGroupUserRole.Member) }));
         Assert.Equal(defaults.ToHashSet(), await _users.GetAllowedOperationsAsync(target, manager.UserId));
         Assert.Equal(new[] { TransferGroupRights }.ToHashSet(), await _users.GetAllowedOperationsAsync(plain, manager.UserId));
     }
@@ -377,7 +341,7 @@ public class UserServiceTests : IClassFixture<UsersContainer>
     {
         var owner = await SourceUser("us-err");
         Sql("INSERT INTO Timelines (TimelineKey, PublishKey, UserId, EnvironmentId, SchemaName, DeviceDisplayName) VALUES ('us-err-tl', 'us-err-p', @p0, 'e', 'ManicTime/Tags', 'us-device')", owner.UserId);
-        var helper = _fixture.Get<ErrorHelper>();
+        var helper = _fixture.Services.GetInstance<ErrorHelper>();
 
         Assert.StartsWith("Error on timeline us-err-tl, us-err name, us-device, ManicTime/Tags. System.Exception: boom", await helper.CreateTimelineErrorMessageAsync(new Exception("boom"), "us-err-tl", default));
         Assert.StartsWith("Error on timeline us-none. System.Exception: boom", await helper.CreateTimelineErrorMessageAsync(new Exception("boom"), "us-none", default));

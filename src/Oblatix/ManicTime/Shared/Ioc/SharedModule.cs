@@ -22,7 +22,8 @@ public class SharedModule : Module
         builder.RegisterType<StartupServiceController>().SingleInstance();
 
         // Storage
-        builder.RegisterType<ServerDatabase>().SingleInstance();
+        builder.RegisterType<ServerDatabase>().Keyed<ServerDatabase>("SQLite").SingleInstance();
+        builder.Register(c => c.ResolveKeyed<ServerDatabase>(StorageConfigurationService.DefaultProviderName)).SingleInstance();
         builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
         builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
         builder.RegisterType<DocumentDatabaseWithCachingFactory>().SingleInstance();
