@@ -1,6 +1,10 @@
 using Autofac;
+using Oblatix.ManicTime.Server.ClientStates;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Dashboard;
+using Oblatix.ManicTime.Server.CurrentUserReports;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared.DocumentDb;
@@ -22,5 +26,12 @@ public class WebModule : Module
         builder.RegisterType<LeaveService>().SingleInstance();
         builder.RegisterType<NotificationsSavedSubject>().As<IObserver<Shared.Invoicing.NotificationsSaved>, IObservable<Shared.Invoicing.NotificationsSaved>>().SingleInstance();
         builder.RegisterType<ErrorHelper>().SingleInstance();
+
+        // Work-time reports
+        builder.RegisterType<ActivityTimeTimelineReader>().SingleInstance();
+        builder.RegisterType<WorkSettingsParametersReader>().SingleInstance();
+        builder.RegisterType<AnalyticsService>().SingleInstance();
+        builder.RegisterType<RangeServiceProvider>().SingleInstance();
+        builder.RegisterType<ClientStateContainer>().SingleInstance();
     }
 }

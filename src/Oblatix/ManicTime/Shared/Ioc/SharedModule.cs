@@ -1,9 +1,13 @@
 using Autofac;
 using Microsoft.AspNetCore.Http;
+using Oblatix.ManicTime.Shared.Data.ActivityReport;
 using Oblatix.ManicTime.Shared.Data.Sqlite;
 using Oblatix.ManicTime.Shared.Data.Users;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -26,6 +30,12 @@ public class SharedModule : Module
         builder.RegisterType<HttpContextAccessor>().As<IHttpContextAccessor>().SingleInstance();
         builder.RegisterType<TenantAccessor>().SingleInstance();
         builder.RegisterType<TenantScopeFactory>().SingleInstance();
+
+        // Work-time reports
+        builder.RegisterType<ActivityReportDatabase>().As<IActivityReportDatabase>().SingleInstance();
+        builder.RegisterType<ActiveDaysReport>().SingleInstance();
+        builder.RegisterType<LastActiveTimeReport>().SingleInstance();
+
         builder.RegisterBuildCallback(scope =>
         {
             foreach (var documentDatabase in scope.Resolve<IEnumerable<IDocumentDatabase>>())

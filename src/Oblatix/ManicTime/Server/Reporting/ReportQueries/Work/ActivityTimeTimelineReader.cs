@@ -77,7 +77,7 @@ namespace Oblatix.ManicTime.Server.Reporting.ReportQueries.Work
 
 			var activitySummaryByTimelinePublishKey = await _activityReportDatabase
 				.GetTimelineActivitySummaries(timelinePublishKeys, cancellationToken)
-				.ToDictionaryAsync(a => a.TimelinePublishKey, cancellationToken)
+				.ToDictionaryAsync(a => a.TimelinePublishKey, cancellationToken: cancellationToken)
 				.ConfigureAwait(continueOnCapturedContext: false);
 
 			var activityTimesByTimeline = await _activityReportDatabase

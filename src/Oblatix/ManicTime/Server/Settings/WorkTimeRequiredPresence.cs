@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Settings;
+
+/// <summary>
+/// The time of day by which users are expected at work.
+/// </summary>
+public record WorkTimeRequiredPresence(bool Enabled, TimeSpan? StartTimeOfDay);

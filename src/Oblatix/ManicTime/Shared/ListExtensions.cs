@@ -1,0 +1,15 @@
+namespace Oblatix.ManicTime.Shared;
+
+public static class ListExtensions
+{
+    /// <summary>
+    /// Removes each of the items from the list.
+    /// </summary>
+    public static void RemoveRange<T>(this List<T> list, IEnumerable<T> items)
+    {
+        foreach (var item in items)
+        {
+            list.Remove(item);
+        }
+    }
+}
