@@ -1,11 +1,14 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.ClientStates;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Dashboard;
 using Oblatix.ManicTime.Server.CurrentUserReports;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
+using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared.DocumentDb;
 
@@ -26,6 +29,12 @@ public class WebModule : Module
         builder.RegisterType<LeaveService>().SingleInstance();
         builder.RegisterType<NotificationsSavedSubject>().As<IObserver<Shared.Invoicing.NotificationsSaved>, IObservable<Shared.Invoicing.NotificationsSaved>>().SingleInstance();
         builder.RegisterType<ErrorHelper>().SingleInstance();
+
+        // Users
+        builder.RegisterType<UserService>().AsSelf().As<IUserService>().SingleInstance();
+        builder.RegisterType<PasswordHasher>().SingleInstance();
+        builder.RegisterType<TokenGenerator>().SingleInstance();
+        builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
 
         // Work-time reports
         builder.RegisterType<ActivityTimeTimelineReader>().SingleInstance();

@@ -1,3 +1,5 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Settings;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
@@ -28,9 +30,29 @@ public static class WorkTimeSettingsExtensions
         => settings.Get<ServerActiveTimeSettings>("workTime.activeTime")
            ?? new ServerActiveTimeSettings(ActiveTimeSource.ComputerUsageDetailed, ActiveTagsType.AllTags, Array.Empty<string>());
 
-    public static List<CustomWorkTime> GetWorkTimeCustomWorkTime(this IAppSettingsReader settings)
-        => settings.Get<List<CustomWorkTime>>(CustomWorkTimeKey) ?? new List<CustomWorkTime>();
+    public static List<CustomWorkTimeSetting> GetWorkTimeCustomWorkTime(this IAppSettingsReader settings)
+        => settings.Get<List<CustomWorkTimeSetting>>(CustomWorkTimeKey) ?? new List<CustomWorkTimeSetting>();
 
-    public static void SetWorkTimeCustomWorkTime(this AppSettingsUpdater updater, List<CustomWorkTime> customWorkTimes)
-        => updater.Set(CustomWorkTimeKey, customWorkTimes);
+    public static void SetWorkTimeCustomWorkTime(this AppSettingsUpdater updater, List<CustomWorkTimeSetting> customWorkTime)
+        => updater.Set(CustomWorkTimeKey, customWorkTime);
+}
+
+/// <summary>
+/// Work times of some users that differ from the general ones; UserAdded is the user who added it.
+/// A value left null keeps the general one; values that are not read here are kept as read.
+/// </summary>
+public class CustomWorkTimeSetting
+{
+    public int? UserAdded { get; set; }
+
+    public int[] UserIds { get; set; } = Array.Empty<int>();
+
+    public TimeSpan? RequiredPresenceFrom { get; set; }
+
+    public TimeSpan? RequiredPresenceTo { get; set; }
+
+    public double? ExpectedWorkHours { get; set; }
+
+    [JsonExtensionData]
+    public IDictionary<string, JToken> Values { get; set; }
 }

@@ -31,6 +31,9 @@ public class SharedModule : Module
         builder.RegisterType<TenantAccessor>().SingleInstance();
         builder.RegisterType<TenantScopeFactory>().SingleInstance();
 
+        // Users
+        builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
+
         // Work-time reports
         builder.RegisterType<ActivityReportDatabase>().As<IActivityReportDatabase>().SingleInstance();
         builder.RegisterType<ActiveDaysReport>().SingleInstance();

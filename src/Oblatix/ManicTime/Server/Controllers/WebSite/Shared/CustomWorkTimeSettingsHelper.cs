@@ -42,7 +42,7 @@ public static class CustomWorkTimeSettingsHelper
     public static int? GetExpectedDurationForUser(int userId, Dictionary<int, int> expectedWorkHoursByUser)
         => expectedWorkHoursByUser.TryGetValue(userId, out var seconds) ? seconds : null;
 
-    private static Dictionary<int, T> GetByUser<T>(IAppSettingsReader settings, Func<CustomWorkTime, bool> sets, Func<CustomWorkTime, T> value)
+    private static Dictionary<int, T> GetByUser<T>(IAppSettingsReader settings, Func<CustomWorkTimeSetting, bool> sets, Func<CustomWorkTimeSetting, T> value)
     {
         var byUser = new Dictionary<int, T>();
         foreach (var customWorkTime in settings.GetWorkTimeCustomWorkTime().Where(sets))
