@@ -1,63 +1,36 @@
-using Autofac;
-using Oblatix.ManicTime.Server.AppSettings;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.StartEnd;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Today;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.TotalHours;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.Dashboard.ViewModels;
 using Oblatix.ManicTime.Server.CurrentUserReports;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Data.Sqlite;
 using Oblatix.ManicTime.Shared.Intervals;
-using Oblatix.ManicTime.Shared.Ioc;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
 using Oblatix.ManicTime.Shared.Time;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 using Oblatix.ManicTime.Shared.Users;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Server.Tests;
 
-// Interim: the program's modules in a container of their own, until the host part's ServerFixture lands.
-public class ReportsContainer : IDisposable
-{
-    private readonly IContainer _container;
-
-    public ReportsContainer()
-    {
-        DataDir = Path.Combine(Path.GetTempPath(), "reports-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(DataDir);
-        File.WriteAllText(Path.Combine(DataDir, "settings.json"), "{\"Global\":{\"paths\":{\"dataDir\":" + Newtonsoft.Json.JsonConvert.ToString(DataDir) + "}}}");
-        Settings = new GlobalAppSettings(Path.Combine(DataDir, "settings.json"), new ServerSettingsScopesAccessor());
-        var builder = new ContainerBuilder();
-        builder.RegisterInstance(Settings);
-        builder.RegisterModule<SharedModule>();
-        builder.RegisterModule<WebModule>();
-        _container = builder.Build();
-    }
-
-    public GlobalAppSettings Settings { get; }
-    public string DataDir { get; }
-    public ReportsContainer Services => this;
-    public T GetInstance<T>() => _container.Resolve<T>();
-
-    public void Dispose() => _container.Dispose();
-}
-
-public class ReportsTests : IClassFixture<ReportsContainer>
+[Collection("server")]
+public class ReportsTests
 {
     private static readonly Date Monday = new(new DateOnly(2025, 3, 3));
     private static Task<(int Ann, int Bob)> _seed;
-    private readonly ReportsContainer _fixture;
+    private readonly ServerFixture _fixture;
 
-    public ReportsTests(ReportsContainer fixture)
+    public ReportsTests(ServerFixture fixture)
     {
         _fixture = fixture;
     }
@@ -119,6 +92,33 @@ public class ReportsTests : IClassFixture<ReportsContainer>
         else
             updater.Set(key, value);
         await updater.CommitAsync();
+    }
+
+    [Fact]
+    public async Task TodayAllGivesEachUserTheDayStateAndTheWeekAgainstTheExpectedTime()
+    {
+        var (ann, bob) = await SeedAsync();
+        await SetAsync("workTime.requiredPresence", new { enabled = true, startTimeOfDay = "08:30:00" });
+        await SetAsync("workTime.customWorkTime", new[] { new { userAdded = ann, userIds = new[] { bob }, requiredPresenceFrom = "07:00:00", requiredPresenceTo = "15:00:00", expectedWorkHours = 7 } });
+        try
+        {
+            var rows = JArray.Parse(await _fixture.Client(ServerFixture.Admin).GetStringAsync("ui-api/analytics/todayAll?dayDate=2025-03-05"));
+            JToken Row(int userId) => rows.Single(a => (string)a["groupId"] == userId.ToString());
+
+            // Wednesday: Ann on leave, Bob without activity; the week so far is Monday and Tuesday.
+            var (annRow, bobRow) = (Row(ann), Row(bob));
+            Assert.Equal(((int)UserDayState.Leave, "Vacation", "#0000ff"), ((int)annRow["userDayState"], (string)annRow["leaveType"], (string)annRow["leaveColor"]));
+            Assert.Equal((30600, 28800, 61200, 57600, 3600), ((int)annRow["expectedStartTime"], (int)annRow["expectedUserWorkHoursInSeconds"],
+                (int)annRow["actualWorkTimeWeek"], (int)annRow["expectedWorkTimeWeek"], (int)annRow["deltaWeek"]));
+            Assert.Equal((int)UserDayState.Absent, (int)bobRow["userDayState"]);
+            Assert.Equal((25200, 25200, 57600, 50400, 7200), ((int)bobRow["expectedStartTime"], (int)bobRow["expectedUserWorkHoursInSeconds"],
+                (int)bobRow["actualWorkTimeWeek"], (int)bobRow["expectedWorkTimeWeek"], (int)bobRow["deltaWeek"]));
+        }
+        finally
+        {
+            await SetAsync("workTime.requiredPresence", null);
+            await SetAsync("workTime.customWorkTime", null);
+        }
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.ManicTime.Shared.StartupServices;
 using Microsoft.AspNetCore.Http;
 using Oblatix.ManicTime.Shared.Data.ActivityReport;
 using Oblatix.ManicTime.Shared.Data.Sqlite;
@@ -21,6 +22,9 @@ public class SharedModule : Module
 {
     protected override void Load(ContainerBuilder builder)
     {
+        // Host: starts and stops the registered startup services.
+        builder.RegisterType<StartupServiceController>().SingleInstance();
+
         // Storage
         builder.RegisterType<ServerDatabase>().SingleInstance();
         builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
