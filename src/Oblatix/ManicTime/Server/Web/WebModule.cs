@@ -2,9 +2,13 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server.Authentication;
+using Oblatix.ManicTime.Server.ClientStates;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Dashboard;
+using Oblatix.ManicTime.Server.CurrentUserReports;
 using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
@@ -45,5 +49,12 @@ public class WebModule : Module
         builder.RegisterType<PasswordHasher>().SingleInstance();
         builder.RegisterType<TokenGenerator>().SingleInstance();
         builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
+
+        // Work-time reports
+        builder.RegisterType<ActivityTimeTimelineReader>().SingleInstance();
+        builder.RegisterType<WorkSettingsParametersReader>().SingleInstance();
+        builder.RegisterType<AnalyticsService>().SingleInstance();
+        builder.RegisterType<RangeServiceProvider>().SingleInstance();
+        builder.RegisterType<ClientStateContainer>().SingleInstance();
     }
 }

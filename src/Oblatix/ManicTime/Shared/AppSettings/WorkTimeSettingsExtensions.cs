@@ -1,11 +1,34 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Server.Settings;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
 
+/// <summary>
+/// Typed readers of the general and work-time settings.
+/// </summary>
 public static class WorkTimeSettingsExtensions
 {
     private const string CustomWorkTimeKey = "workTime.customWorkTime";
+
+    public static DayOfWeek GetGeneralFirstDayOfWeek(this IAppSettingsReader settings)
+        => settings.Get<DayOfWeek?>("general.firstDayOfWeek") ?? DayOfWeek.Monday;
+
+    /// <summary>
+    /// Hours after midnight at which a day starts.
+    /// </summary>
+    public static int GetDayStartShift(this IAppSettingsReader settings)
+        => settings.Get<int?>("general.dayStartShift") ?? 0;
+
+    public static WorkTimeRequiredPresence GetWorkTimeRequiredPresence(this IAppSettingsReader settings)
+        => settings.Get<WorkTimeRequiredPresence>("workTime.requiredPresence") ?? new WorkTimeRequiredPresence(false, null);
+
+    public static WorkTimeExpectedWorkHours GetWorkTimeExpectedWorkHours(this IAppSettingsReader settings)
+        => settings.Get<WorkTimeExpectedWorkHours>("workTime.expectedWorkHours") ?? new WorkTimeExpectedWorkHours(false, 8);
+
+    public static ServerActiveTimeSettings GetWorkTimeActiveTime(this IAppSettingsReader settings)
+        => settings.Get<ServerActiveTimeSettings>("workTime.activeTime")
+           ?? new ServerActiveTimeSettings(ActiveTimeSource.ComputerUsageDetailed, ActiveTagsType.AllTags, Array.Empty<string>());
 
     public static List<CustomWorkTimeSetting> GetWorkTimeCustomWorkTime(this IAppSettingsReader settings)
         => settings.Get<List<CustomWorkTimeSetting>>(CustomWorkTimeKey) ?? new List<CustomWorkTimeSetting>();
@@ -15,11 +38,20 @@ public static class WorkTimeSettingsExtensions
 }
 
 /// <summary>
-/// A custom work time entry; UserAdded is the user who added it. Its other values are kept as read.
+/// Work times of some users that differ from the general ones; UserAdded is the user who added it.
+/// A value left null keeps the general one; values that are not read here are kept as read.
 /// </summary>
 public class CustomWorkTimeSetting
 {
     public int? UserAdded { get; set; }
+
+    public int[] UserIds { get; set; } = Array.Empty<int>();
+
+    public TimeSpan? RequiredPresenceFrom { get; set; }
+
+    public TimeSpan? RequiredPresenceTo { get; set; }
+
+    public double? ExpectedWorkHours { get; set; }
 
     [JsonExtensionData]
     public IDictionary<string, JToken> Values { get; set; }

@@ -1,10 +1,14 @@
 using Autofac;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Microsoft.AspNetCore.Http;
+using Oblatix.ManicTime.Shared.Data.ActivityReport;
 using Oblatix.ManicTime.Shared.Data.Sqlite;
 using Oblatix.ManicTime.Shared.Data.Users;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -34,6 +38,11 @@ public class SharedModule : Module
 
         // Users
         builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
+
+        // Work-time reports
+        builder.RegisterType<ActivityReportDatabase>().As<IActivityReportDatabase>().SingleInstance();
+        builder.RegisterType<ActiveDaysReport>().SingleInstance();
+        builder.RegisterType<LastActiveTimeReport>().SingleInstance();
 
         builder.RegisterBuildCallback(scope =>
         {
