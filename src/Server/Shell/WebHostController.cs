@@ -33,12 +33,33 @@ namespace Server.Shell
         private IWebHost _webHost;
         private StartupServiceController _startupServiceController;
 
+        internal IServiceLocator ServiceLocator => _serviceLocator;
+
         public WebHostController(
             GlobalAppSettings appSettings, 
             Func<TimeSpan> getAppTime)
         {
             _appSettings = appSettings;
             _getAppTime = getAppTime;
+        }
+
+        /// <summary>
+        /// Sets the cipher's key material, opens the log, builds the container and the web host,
+        /// then starts the host and the startup services.
+        /// </summary>
+        public void Start(ServerStartupArguments startupArguments, CancellationToken cancellationToken)
+        {
+            var applicationStartTime = DateTimeOffset.Now;
+            KeyMaterial.SetKey();
+            KeyMaterial.SetIv();
+            ApplicationLog.Initialize(_appSettings.GetSnapshotForGlobalScope().LogsDir());
+
+            Initialize<Startup>(applicationStartTime, startupArguments, Array.Empty<Assembly>(), startupArguments.ConfigurationFiles);
+            cancellationToken.ThrowIfCancellationRequested();
+
+            _webHost.Start();
+            _startupServiceController = _serviceLocator.GetInstance<StartupServiceController>();
+            _startupServiceController.StartAllServicesAsync(cancellationToken).Wait(cancellationToken);
         }
 
         /// <summary>
