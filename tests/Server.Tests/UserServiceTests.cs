@@ -289,6 +289,11 @@ public class UserServiceTests
         await _fixture.Services.GetInstance<TeamDatabase>().SaveAsync(new Team(0, "us-ops", new[] { new TeamMember(manager.UserId, TeamGroupUserRole.TeamAdministrator), new TeamMember(target.UserId, TeamGroupUserRole.Member) }));
         Assert.Equal(defaults.ToHashSet(), await _users.GetAllowedOperationsAsync(target, manager.UserId));
         Assert.Equal(new[] { TransferGroupRights }.ToHashSet(), await _users.GetAllowedOperationsAsync(plain, manager.UserId));
+
+        var otherManager = await SourceUser("us-ops-manager2");
+        await _fixture.Services.GetInstance<ServerRoleDatabase>().SaveAsync(new ServerRole(0, "us-ops2", new[] { otherManager.UserId }, new[] { Operation.ManageUsers }));
+        var grouped = (await _db.GetUsersAsync(default, target.UserId)).Single();
+        Assert.Equal(new[] { User, SingleClickReport, FullReport }.ToHashSet(), await _users.GetAllowedOperationsAsync(grouped, otherManager.UserId));
     }
 
     [Fact]

@@ -23,7 +23,7 @@ public record ServerUser
     public bool Deleted { get; init; }
 
     /// <summary>
-    /// Ids of the teams that the user is a member of; null when not loaded.
+    /// Ids of the teams that the user is a member of; null when in none.
     /// </summary>
     public int[]? GroupMemberships { get; init; }
 

@@ -2,6 +2,7 @@ using System.Globalization;
 using Microsoft.Data.Sqlite;
 using Oblatix.ManicTime.Shared.Data.Sqlite;
 using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Shared.Data.Users;
@@ -14,10 +15,12 @@ public class UserDatabase : IUserDatabase
     private const string Columns = "UserId, UserType, UserKey, Username, DisplayName, Email, Password, Token, CookieSecret, LockSecret, PasswordResetSecret, PasswordResetDate, MailError, IsActive, Archived, Deleted";
 
     private readonly ServerDatabase _serverDatabase;
+    private readonly TeamDatabase _teamDatabase;
 
-    public UserDatabase(ServerDatabase serverDatabase)
+    public UserDatabase(ServerDatabase serverDatabase, TeamDatabase teamDatabase)
     {
         _serverDatabase = serverDatabase;
+        _teamDatabase = teamDatabase;
     }
 
     public async Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken = default)
@@ -51,11 +54,14 @@ public class UserDatabase : IUserDatabase
                 + (conditions.Count == 0 ? "" : " WHERE " + string.Join(" AND ", conditions))
                 + " ORDER BY UserId";
 
+            var teams = await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
             var users = new List<ServerUser>();
             using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
             while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
             {
-                users.Add(Read(reader));
+                var user = Read(reader);
+                var teamIds = teams.Where(a => a.Members.Any(m => m.UserId == user.UserId)).Select(a => a.Id).ToArray();
+                users.Add(teamIds.Length == 0 ? user : user with { GroupMemberships = teamIds });
             }
 
             return users.ToArray();
