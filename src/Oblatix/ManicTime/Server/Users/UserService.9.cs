@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 
 namespace Oblatix.ManicTime.Server.Users;

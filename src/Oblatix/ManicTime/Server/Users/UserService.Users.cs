@@ -1,11 +1,9 @@
 using Microsoft.Data.Sqlite;
-using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Data.Group;
 using Oblatix.ManicTime.Shared.Data.Sqlite;
 using Oblatix.ManicTime.Shared.Data.Users;
-using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
 using System;
 using System.Collections.Generic;
@@ -249,8 +247,8 @@ DELETE FROM dbo.Timelines WHERE UserId = @userId;";
                 .Where(a => a.UserIds.Contains(userId))
                 .SelectMany(a => a.Operations)
                 .ToArray();
-            return operations.Contains(Operation.EditSettings) ? UserPrivilegeLevel.Administrator
-                : operations.Contains(Operation.ManageUsers) ? UserPrivilegeLevel.Manager
+            return operations.Contains(Security.Operation.EditSettings) ? UserPrivilegeLevel.Administrator
+                : operations.Contains(Security.Operation.ManageUsers) ? UserPrivilegeLevel.Manager
                 : UserPrivilegeLevel.User;
         }
 

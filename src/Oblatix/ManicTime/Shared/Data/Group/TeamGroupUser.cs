@@ -1,5 +1,3 @@
-using Oblatix.ManicTime.Shared.Teams;
-
 namespace Oblatix.ManicTime.Shared.Data.Group;
 
 public record TeamGroupUser(int UserId, TeamGroupUserRole Roles);

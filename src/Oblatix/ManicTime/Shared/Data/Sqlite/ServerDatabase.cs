@@ -1,5 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Server;
 
 namespace Oblatix.ManicTime.Shared.Data.Sqlite;
 

@@ -1,4 +1,4 @@
-namespace Oblatix.ManicTime.Shared.Teams;
+namespace Oblatix.ManicTime.Shared.Data.Group;
 
 /// <summary>
 /// A member's role in a team, strongest first.

@@ -1,6 +1,7 @@
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete.DeploymentFile;
+using Oblatix.ManicTime.Shared.AppSettings;
 
-namespace Oblatix.ManicTime.Shared.AppSettings;
+namespace Oblatix.ManicTime.Server;
 
 /// <summary>
 /// Typed readers over the settings; each gives the default that its callers imply when the key is
