@@ -23,11 +23,6 @@ public class GlobalAppSettings
 
     public string FilePath => _filePath;
 
-    /// <summary>
-    /// Local users are created only through CreateUserAsync; sign-in never creates them.
-    /// </summary>
-    public bool AllowLocalUserCreation => GetSnapshotForGlobalScope().Get<bool>("users.allowLocalUserCreation");
-
     private SettingsScope[] CurrentScopes => _scopesAccessor.Scopes ?? SettingsScope.GlobalScopes;
 
     public AppSettingsSnapshot GetSnapshot(SettingsScope[]? scopes = null, bool useCurrentScopes = true)

@@ -10,8 +10,6 @@ public static class ApplicationLog
     private static readonly object SyncRoot = new();
     private static string? _filePath;
 
-    public static string? FilePath => _filePath;
-
     public static void Initialize(string logsDir)
     {
         Directory.CreateDirectory(logsDir);
