@@ -15,7 +15,6 @@ public class DocumentConfiguration<T>
 {
     internal string DocumentType { get; private set; } = typeof(T).Name;
     internal Func<T, object> GetId { get; private set; } = _ => throw new InvalidOperationException("No id configured.");
-    internal bool AutoGenerateId { get; private set; }
     internal Func<T, string?> GetOwner { get; private set; } = _ => null;
     internal Func<T, string?> GetKey { get; private set; } = _ => null;
     internal Func<T, string?>? GetTimestamp { get; private set; }
@@ -31,10 +30,13 @@ public class DocumentConfiguration<T>
         return this;
     }
 
+    /// <summary>
+    /// The database generates no ids, whatever autoGenerate says: a store that wants new ids gives
+    /// them itself (see DocumentStore).
+    /// </summary>
     public DocumentConfiguration<T> SetId(Func<T, object> getId, bool autoGenerate)
     {
         GetId = getId;
-        AutoGenerateId = autoGenerate;
         return this;
     }
 
