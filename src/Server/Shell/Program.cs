@@ -5,6 +5,7 @@ using System.ServiceProcess;
 using System.Threading;
 using Oblatix.ManicTime.Server.AppSettings;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.SystemInformation;
 
 namespace Server.Shell
 {
@@ -21,7 +22,7 @@ namespace Server.Shell
             var appSettings = new GlobalAppSettings(startupArguments.SettingsFilePath, new ServerSettingsScopesAccessor());
             var webHostController = new WebHostController(appSettings, () => appTime.Elapsed);
 
-            if (OperatingSystem.IsWindows() && !Environment.UserInteractive)
+            if (HostEnvironment.Type == HostEnvironmentType.WindowsService)
             {
                 ServiceBase.Run(new WebHostService(webHostController));
                 return 0;

@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Shared.DayStartShift;
 using Oblatix.ManicTime.Shared.Intervals;
 
 namespace Oblatix.ManicTime.Shared.Time;
@@ -46,7 +47,7 @@ public static class TimeExtensions
             for (var start = interval.Start.Value; start < interval.End.Value;)
             {
                 var date = new DateTimeSeconds(start).VirtualStartDate(dayStartShift);
-                var dayEnd = date.AddDays(1).ToDateTime(TimeOnly.MinValue).AddHours(dayStartShift.Hours);
+                var dayEnd = date.RealDayEndTime(dayStartShift).Value;
                 var end = interval.End.Value < dayEnd ? interval.End.Value : dayEnd;
                 yield return (date, Interval.Create(ToTimeOfDay(start), ToTimeOfDay(end)));
                 start = end;
