@@ -135,6 +135,8 @@ public class HostTests
 
             Assert.Equal("http://localhost:8080/dir/api/timelines/key/activities"
                          + "?fromTime=2024-01-02T03:04:05&toTime=2024-01-03T00:00:00&updatedAfterTimestamp=00000000000000ff", uri);
+            Assert.EndsWith("/activities?fromTime=2024-01-02T03:04:05&toTime=2024-01-03T00:00:00", _server.Services.GetInstance<IUris>()
+                .TimelineUpdatedActivities("key", new DateTime(2024, 1, 2, 3, 4, 5), new DateTime(2024, 1, 3), null));
         }
         finally
         {

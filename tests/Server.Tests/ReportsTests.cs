@@ -113,6 +113,21 @@ public class ReportsTests
             Assert.Equal((int)UserDayState.Absent, (int)bobRow["userDayState"]);
             Assert.Equal((25200, 25200, 57600, 50400, 7200), ((int)bobRow["expectedStartTime"], (int)bobRow["expectedUserWorkHoursInSeconds"],
                 (int)bobRow["actualWorkTimeWeek"], (int)bobRow["expectedWorkTimeWeek"], (int)bobRow["deltaWeek"]));
+
+            // Only the asked users get rows; a second leave on the day takes nothing from the report.
+            rows = JArray.Parse(await _fixture.Client(ServerFixture.Admin).GetStringAsync($"ui-api/analytics/todayAll?dayDate=2025-03-05&userIds={bob}"));
+            Assert.Equal(bob.ToString(), (string)rows.Single()["groupId"]);
+            var leaves = _fixture.Services.GetInstance<LeaveDatabase>();
+            var second = await leaves.SaveAsync((await leaves.GetAllAsync()).Single(a => a.UserId == ann) with { Id = 0, To = Day(5) });
+            try
+            {
+                rows = JArray.Parse(await _fixture.Client(ServerFixture.Admin).GetStringAsync($"ui-api/analytics/todayAll?dayDate=2025-03-05&userIds={ann}"));
+                Assert.Equal("Vacation", (string)rows.Single()["leaveType"]);
+            }
+            finally
+            {
+                await leaves.DeleteAsync(new[] { second });
+            }
         }
         finally
         {

@@ -141,6 +141,10 @@ public class SetupTests : IDisposable
                 "clientPassword", clientPassword, "password", password, "applicationTracking", "all", "webSiteTracking", "all" }
                 .Concat(flags.SelectMany(f => new[] { f, "true" })).ToArray();
 
+        // A saved file without a server section has no client password to keep.
+        await PostObsoleteAsync("applicationTracking", "all", "webSiteTracking", "all");
+        Assert.Null((await PostObsoleteAsync(Post("db0", "client0"))).Element("Server")!.Element("Password"));
+
         var first = await PostObsoleteAsync(Post("db1", "client1", "updatePassword", "updateClientPassword"));
         Assert.Equal("trial", first.Element("Licensing")!.Element("License")!.Value);
         Assert.Equal("db1", first.Element("Database")!.Element("Password")!.Value);
@@ -185,5 +189,7 @@ public class SetupTests : IDisposable
         Assert.Equal(HttpStatusCode.Forbidden, (await other.PostAsync("ui-api/setup", Form())).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("ui-api/setup-obsolete")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await other.PostAsync("ui-api/setup-obsolete", Form())).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("ui-api/setup/checkUser?clientUsername=admin")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("ui-api/setup-obsolete/checkUser?clientUsername=D%5Cu")).StatusCode);
     }
 }

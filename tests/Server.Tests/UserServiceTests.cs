@@ -289,7 +289,11 @@ public class UserServiceTests
 
         await _fixture.Services.GetInstance<TeamDatabase>().SaveAsync(new Team(0, "us-ops", new[] { new TeamMember(manager.UserId, TeamGroupUserRole.TeamAdministrator), new TeamMember(target.UserId, TeamGroupUserRole.Member) }));
         Assert.Equal(defaults.ToHashSet(), await _users.GetAllowedOperationsAsync(target, manager.UserId));
-        Assert.Equal(new[] { TransferGroupRights }.ToHashSet(), await _users.GetAllowedOperationsAsync(plain, manager.UserId));
+        // A team role reaches only the team's users: plain is in no team, so the manager's rules hold.
+        Assert.Equal(defaults.Except(new[] { Delete }).ToHashSet(), await _users.GetAllowedOperationsAsync(plain, manager.UserId));
+        await _fixture.Services.GetInstance<TeamDatabase>().SaveAsync(new Team(0, "us-ops-b", new[] { new TeamMember(plain.UserId, TeamGroupUserRole.TeamManager), new TeamMember(manager.UserId, TeamGroupUserRole.Member) }));
+        Assert.Equal(new[] { TransferGroupRights }.ToHashSet(), await _users.GetAllowedOperationsAsync(manager, plain.UserId));
+        Assert.Empty(await _users.GetAllowedOperationsAsync(target, plain.UserId));
 
         var otherManager = await SourceUser("us-ops-manager2");
         await _fixture.Services.GetInstance<ServerRoleDatabase>().SaveAsync(new ServerRole(0, "us-ops2", new[] { otherManager.UserId }, new[] { Operation.ManageUsers }));

@@ -88,7 +88,7 @@ namespace Server.Shell
                         // The services get one minute to stop, while the wait itself gives up
                         // after three minutes by cancelling, which surfaces as a logged
                         // OperationCanceledException.
-                        var cts = new CancellationTokenSource();
+                        using var cts = new CancellationTokenSource();
                         cts.CancelAfter(TimeSpan.FromMinutes(3));
 
                         _startupServiceController?.StopAllServicesAsync(TimeSpan.FromMinutes(1), cts.Token).Wait(cts.Token);

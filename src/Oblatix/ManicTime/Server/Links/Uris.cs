@@ -80,13 +80,12 @@ namespace Oblatix.ManicTime.Server.Links
     }
 
     /// <summary>
-    /// With no updatedAfterTimestamp the address carries no query, so the replacements below find
-    /// nothing and leave it unchanged.
+    /// With no updatedAfterTimestamp the address carries the time range alone.
     /// </summary>
     public string TimelineUpdatedActivities(string timelineKey, DateTime fromTime, DateTime toTime, RandomSequence updatedAfterTimestamp)
     {
       var uri = updatedAfterTimestamp == null
-                  ? TimelineActivities(timelineKey)
+                  ? CreateUri($"timelines/{timelineKey}/activities", nameof(fromTime), nameof(toTime))
                   : CreateUri($"timelines/{timelineKey}/activities", nameof(fromTime), nameof(toTime), nameof(updatedAfterTimestamp));
       // Fills the "{fromTime}", "{toTime}" and "{updatedAfterTimestamp}" placeholders that
       // CreateUri wrote into the query string.

@@ -171,7 +171,7 @@ DELETE FROM dbo.Timelines WHERE UserId = @userId;";
                         ops.UnionWith(currentUserGroupAllowedOperations);
                         definedGroupLevelRightsOnProfile = true;
                     }
-                    else if (groupIdsWithCurrentUserAsTeamGroupUserRole.Contains(group.TeamGroupId))
+                    else if (group.Users?.Contains(user.UserId) == true)
                     {
                         ops.Add(ServerUserOperation.TransferGroupRights);
 

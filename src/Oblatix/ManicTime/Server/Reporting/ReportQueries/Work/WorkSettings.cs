@@ -34,7 +34,7 @@ public record WorkSettings(
                 a => a.Id);
 
         // Each leave is expanded into single days clipped to the range; a leave type id missing
-        // from LeaveTypes throws, as does two leaves of one user on the same day.
+        // from LeaveTypes throws. Of two leaves of one user on the same day, the first counts.
         var leavesByUserId = parameters.Leaves
             .Where(a => userIdSet.Contains(a.UserId))
             .SelectMany(
@@ -43,9 +43,9 @@ public record WorkSettings(
             .GroupBy(a => a.UserId)
             .ToDictionary(
                 a => a.Key,
-                a => a.ToDictionary(
-                    c => c.Date,
-                    d => d.LeaveType));
+                a => a.GroupBy(c => c.Date).ToDictionary(
+                    c => c.Key,
+                    d => d.First().LeaveType));
         
         var workFreeDaysSet = parameters.WorkFreeDays
             .Where(a => a >= parameters.From && a <= parameters.To)

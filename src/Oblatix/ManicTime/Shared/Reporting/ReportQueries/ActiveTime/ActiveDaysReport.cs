@@ -9,7 +9,8 @@ using Oblatix.ManicTime.Shared.Users;
 namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
 
 /// <summary>
-/// Each user's days with active time, one group a user, named by the user's display name.
+/// Each user's days with active time, one group a user, named by the user's display name; of the
+/// given users, else of every user.
 /// </summary>
 public class ActiveDaysReport
 {
@@ -30,14 +31,14 @@ public class ActiveDaysReport
         _appSettings = appSettings;
     }
 
-    public async Task<ActiveDaysResult> GetAsync(Date fromDate, Date toDate, CancellationToken cancellationToken = default)
+    public async Task<ActiveDaysResult> GetAsync(Date fromDate, Date toDate, int[]? onlyUserIds = null, CancellationToken cancellationToken = default)
     {
         using (Profiler.Task("ActiveDaysReport.GetAsync"))
         {
             var from = fromDate.ToDateOnly();
             var to = toDate.ToDateOnly();
             var timelines = await _activityTimeTimelineReader
-                .GetAsync(new ActivityTimeTimelineQuery(from, to, null), cancellationToken)
+                .GetAsync(new ActivityTimeTimelineQuery(from, to, onlyUserIds == null ? null : a => onlyUserIds.Contains(a.OwnerId)), cancellationToken)
                 .ConfigureAwait(false);
             var userIds = timelines.Select(a => a.OwnerId).Distinct().ToArray();
             var workSettingsParameters = await _workSettingsParametersReader

@@ -49,6 +49,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup {
         [HttpGet]
         [Route("checkUser")]
         public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken) {
+            await this._authorizer.AssertAuthorizationAsync(Operation.CreateSetup, cancellationToken);
+
             if (await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed, cancellationToken))
                 return ClientValidStatus.Success;
 

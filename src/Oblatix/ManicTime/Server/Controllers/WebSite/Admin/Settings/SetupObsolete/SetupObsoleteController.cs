@@ -51,6 +51,8 @@ public class SetupObsoleteController : Controller
     public async Task<object> CheckUser(string clientUsername, string? clientPassword, bool updateClientPassword,
         CancellationToken cancellationToken)
     {
+        await _authorizer.AssertAuthorizationAsync(Operation.CreateSetup, cancellationToken);
+
         if (await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed, cancellationToken))
         {
             return true;
@@ -72,7 +74,7 @@ public class SetupObsoleteController : Controller
             if (!updateClientPassword)
             {
                 var deploymentFile = GlobalAppSettingsExtensions.GetDeploymentFile(_globalAppSettings.GetSnapshot());
-                deploymentFile.EnsureValid(waitingForEndpoints: false);
+                deploymentFile?.EnsureValid(waitingForEndpoints: false);
                 clientPassword = deploymentFile?.Server?.Password;
             }
 

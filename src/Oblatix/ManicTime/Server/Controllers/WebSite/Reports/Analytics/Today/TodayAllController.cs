@@ -73,13 +73,12 @@ public class TodayAllController : Controller
         // the previous month.
         var fromDate = weekDate < monthDate ? weekDate : monthDate;
 
-        // Active days are loaded here before the team or user query is built, so this call is not
-        // limited by teamId or userIds.
-        var result = await _activeDaysReport.GetAsync(fromDate: fromDate, toDate, cancellationToken: cancellationToken);
-
         var groupTypes = _analyticsService.GetActiveTimeReportGroupTypes();
 
         var commonReportQuery = await _analyticsService.CreateReportQueryAsync(groupTypes, teamId, userIds, cancellationToken);
+
+        // Active days are limited to the users of the team or user query.
+        var result = await _activeDaysReport.GetAsync(fromDate: fromDate, toDate, commonReportQuery.UserIds, cancellationToken: cancellationToken);
 
         var lastActiveTimeQuery = _analyticsService.CreateGetLastActiveTimeQuery(GroupByUnit.User, commonReportQuery);
 

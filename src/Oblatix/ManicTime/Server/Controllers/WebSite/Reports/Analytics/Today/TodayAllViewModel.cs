@@ -83,13 +83,13 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Today
                 {
                     GroupId = group.GroupId,
                     GroupName = group.GroupName,
-                    UserDayState = leaves.SingleOrDefault(leave => leave.UserId.ToString() == group.GroupId) != null ? UserDayState.Leave : GetUserDayState(date, day),
+                    UserDayState = leaves.FirstOrDefault(leave => leave.UserId.ToString() == group.GroupId) != null ? UserDayState.Leave : GetUserDayState(date, day),
                 };
                 
-                // Reached only in the Leave state, so the inner Single finds the leave; Single
-                // still throws if the leave type id is unknown.
+                // Reached only in the Leave state, so the inner First finds the user's first leave;
+                // Single still throws if the leave type id is unknown.
                 var leaveTypeId = viewModel.UserDayState == UserDayState.Leave
-                    ? leaveTypes.Single(leaveType => leaveType.Id == leaves.Single(userLeave => userLeave.UserId.ToString() == group.GroupId).LeaveTypeId)
+                    ? leaveTypes.Single(leaveType => leaveType.Id == leaves.First(userLeave => userLeave.UserId.ToString() == group.GroupId).LeaveTypeId)
                     : null;
                 
                 viewModel.LeaveColor = leaveTypeId?.Color;
