@@ -16,11 +16,11 @@ namespace Oblatix.ManicTime.Server.Users
         public async Task<bool> CheckAllowedOperationsAsync(ServerUser user, int currentUserId, ServerUserOperation serverUserOperation, CancellationToken cancellationToken = default)
         {
             var authenticationType =  _globalAppSettings.GetSnapshot().AuthenticationType();
-            var userLimitExceeded = (await IsUserCountBelowLicenseLimitAsync(cancellationToken: cancellationToken).ConfigureAwait(false));
-            var usersOperatinBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, userLimitExceeded));
-            return usersOperatinBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
+            var isBelowLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
+            var usersOperationsBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, isBelowLimit));
+            return usersOperationsBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
         }
-        public async Task<ServerUser> CreateUserAsync(Shared.Users.IUserSource user, CancellationToken cancellationToken)
+        public async Task<ServerUser> CreateUserAsync(IUserSource user, CancellationToken cancellationToken)
         {
             using var profilingDisposable = Profiler.Task($"{nameof(UserService)}.{nameof(CreateUserAsync)}");
             var manicUser = (ManicTimeUser)user;
@@ -28,12 +28,12 @@ namespace Oblatix.ManicTime.Server.Users
             {
                 throw new ArgumentException("CreateUser arguments are invalid or missing.");
             }
-            var hashedPassword = TripleDesCipher.Encrypt(manicUser.LockSecret);
+            var lockSecret = TripleDesCipher.Encrypt(manicUser.LockSecret);
            
-            var serverUser = ServerUser.CreateNew("ManicTime", manicUser.UserKey, manicUser.Username, manicUser.DisplayName, null, null, null, hashedPassword, 1, null);
-            var userLimitExceeded = (await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false));
+            var serverUser = ServerUser.CreateNew("ManicTime", manicUser.UserKey, manicUser.Username, manicUser.DisplayName, null, null, null, lockSecret, 1, null);
+            var isBelowLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
             
-            if (!userLimitExceeded)
+            if (!isBelowLimit)
             {
                 serverUser = serverUser.Archive();
             }

@@ -17,10 +17,10 @@ public partial class UserService : IUserService {
 
         // Marks the user as deleted.
 
-        var settings = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken)
+        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken)
             .ConfigureAwait(false);
         
-        var user = settings.SingleOrDefault();
+        var user = users.SingleOrDefault();
         
         // A missing or already deleted user returns early, so repeating Delete skips the save and
         // the reference cleanup.
@@ -38,11 +38,11 @@ public partial class UserService : IUserService {
 
         // Deactivates the user and saves it to the database.
 
-        var settings = await _userDatabase.GetAsync(
+        var users = await _userDatabase.GetAsync(
                 UserDatabaseQuery.All.WithUserTypeAndKey(serverUser.UserType, serverUser.UserKey), cancellationToken)
             .ConfigureAwait(false);
 
-        var user = settings.SingleOrDefault();
+        var user = users.SingleOrDefault();
 
         // Returns null, with nothing saved, when no user matches the type and key.
         if (user == null) {

@@ -36,8 +36,8 @@ namespace Oblatix.ManicTime.Server.Users
                     return null;
                 }
 
-                var userToken = user.ForgetPassword(TripleDesCipher.Encrypt(manicTimeUser.PasswordResetSecret), manicTimeUser.PasswordResetDate.Value);
-                return await _userDatabase.SaveAsync(userToken, cancellationToken).ConfigureAwait(false);
+                var updatedUser = user.ForgetPassword(TripleDesCipher.Encrypt(manicTimeUser.PasswordResetSecret), manicTimeUser.PasswordResetDate.Value);
+                return await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
             }
         }
 
@@ -47,12 +47,12 @@ namespace Oblatix.ManicTime.Server.Users
             CancellationToken cancellationToken = default)
         {
             var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
-            var canModifieUserCount = await IsUserCountBelowLicenseLimitAsync(cancellationToken: cancellationToken)
+            var isBelowLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
-            var usersOperatinBuilder = new UsersAllowedOperationsBuilder(
-                new UserAllowedOperationsBuilder(authenticationType, currentUserId, canModifieUserCount));
+            var usersOperationsBuilder = new UsersAllowedOperationsBuilder(
+                new UserAllowedOperationsBuilder(authenticationType, currentUserId, isBelowLimit));
 
-            return users.ToDictionary(a => a.UserId, usersOperatinBuilder.Create);
+            return users.ToDictionary(a => a.UserId, usersOperationsBuilder.Create);
         }
 
         public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken = default)

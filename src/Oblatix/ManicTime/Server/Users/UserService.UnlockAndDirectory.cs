@@ -1,19 +1,20 @@
 using System.Security.Cryptography;
 using System.Text;
 using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-  public async Task<Oblatix.ManicTime.Shared.Users.ServerUser> UnlockUserAsync(
-    Oblatix.ManicTime.Shared.Users.IUserSource user,
+  public async Task<ServerUser> UnlockUserAsync(
+    IUserSource user,
     CancellationToken cancellationToken)
   {
     using var _ = Profiler.Task("UserService.UnlockUserAsync");
 
     // Throws InvalidCastException for any source that is not a ManicTimeUser.
-    var manicTimeUser = (Oblatix.ManicTime.Shared.Users.ManicTimeUser)user;
+    var manicTimeUser = (ManicTimeUser)user;
 
     // All four values are required before any lookup; null and empty are treated the same.
     if (String.IsNullOrEmpty(manicTimeUser.LockSecret) ||
@@ -25,7 +26,7 @@ public partial class UserService : IUserService
     // The lookup ignores the caller's token; once the secret matches, only the final save can be
     // cancelled.
     var loadedUser = (await _userDatabase.GetAsync(
-      Oblatix.ManicTime.Shared.Users.UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None)
+      UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None)
       .ConfigureAwait(false)).SingleOrDefault();
 
     // An unknown user or one that is not locked yields null rather than an exception, same as a
@@ -60,7 +61,7 @@ public partial class UserService : IUserService
     using var _ = Profiler.Task("UserService.SetMailErrorAsync");
 
     var user = await _userDatabase
-      .GetAsync(Oblatix.ManicTime.Shared.Users.UserDatabaseQuery.All.WithUserIds(userId), cancellationToken)
+      .GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken)
       .ConfigureAwait(false);
 
     var userToUpdate = user.SingleOrDefault();
@@ -80,7 +81,7 @@ public partial class UserService : IUserService
     await _userDatabase.SaveAsync(userToUpdate, cancellationToken).ConfigureAwait(false);
   }
 
-  public async Task UpdateNameFromActiveDirectoryAsync(Oblatix.ManicTime.Shared.Users.ServerUser user, CancellationToken cancellationToken)
+  public async Task UpdateNameFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
   {
     using var _ = Profiler.Task("UserService.UpdateNameFromActiveDirectory");
 
@@ -113,7 +114,7 @@ public partial class UserService : IUserService
   }
 
   public async Task UpdateNamesFromActiveDirectoryAsync(
-    IEnumerable<Oblatix.ManicTime.Shared.Users.ServerUser> users,
+    IEnumerable<ServerUser> users,
     CancellationToken cancellationToken)
   {
     using var _ = Profiler.Task("UserService.UpdateNamesFromActiveDirectory");
