@@ -161,7 +161,7 @@ public class SetupObsoleteController : Controller
         newDeploymentFile.Tracking.TrackPrivateBrowsing = trackPrivateBrowsing;
         newDeploymentFile.Tracking.AllowOffTheRecord = allowUserOffTheRecord;
 
-        ParseJsonTackingSchedule(newDeploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays,
+        ParseJsonTrackingSchedule(newDeploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays,
            trackingScheduleFrom, trackingScheduleTo);
 
         if (licenseType == "license")
@@ -258,8 +258,8 @@ public class SetupObsoleteController : Controller
         var resultDeploymentFile = await SaveSetupSettingsJsonAsync(newDeploymentFile, updatePassword, updateClientPassword, CancellationToken.None);
 
         var manicTimeSettings = JsonDeploymentFile.CreateManicTimeSettingsFromJson(resultDeploymentFile);
-        var ser = new MemoryXmlSerializer<ManicTimeSettings>();
-        var serializedToXml = ser.Serialize(manicTimeSettings, false, true, true);
+        var serializer = new MemoryXmlSerializer<ManicTimeSettings>();
+        var serializedToXml = serializer.Serialize(manicTimeSettings, false, true, true);
         var stream = new MemoryStream(Encoding.UTF8.GetBytes(serializedToXml));
 
         Response.ContentType = MediaTypes.ApplicationXml;
@@ -320,7 +320,7 @@ public class SetupObsoleteController : Controller
         return strings.SplitIntoLines(StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToArray();
     }
 
-    private void ParseJsonTackingSchedule(JsonDeploymentFile newDeploymentFile, bool trackingScheduleEnabled,
+    private void ParseJsonTrackingSchedule(JsonDeploymentFile newDeploymentFile, bool trackingScheduleEnabled,
         string[]? trackingScheduleWeekdays, string trackingScheduleFrom, string trackingScheduleTo)
     {
         if (!trackingScheduleEnabled)
