@@ -17,22 +17,21 @@ public class StartEndViewModel
 	{
 		// Groups with no active days still produce a row, with DataExists false and averages left
 		// null.
-		return result.Groups.Select(delegate(ActiveDaysGroupViewModel t)
+		return result.Groups.Select(t =>
 		{
-			StartEndItemViewModel result2 = new StartEndItemViewModel
+			var startEndItemViewModel = new StartEndItemViewModel
 			{
 				GroupId = t.GroupId,
 				GroupName = t.GroupName,
 				DataExists = t.ActiveDays.Any()
 			};
-			result2.AverageStartTime = (t.ActiveDays.Any() ? new int?((int)t.ActiveDays.Average((GetActiveTimeDay u) => u.ActiveAverageStartTime.TotalSeconds)) : ((int?)null));
-			result2.AverageEndTime = (t.ActiveDays.Any() ? new int?((int)t.ActiveDays.Average((GetActiveTimeDay ex) => ex.ActiveAverageEndTime.TotalSeconds)) : ((int?)null));
-			result2.AverageActiveTime = (t.ActiveDays.Any() ? new int?((int)(t.ActiveDays.Sum((GetActiveTimeDay ex) => ex.ActiveTotalTime.TotalSeconds) / (double)t.ActiveDays.Length)) : ((int?)null));
-			result2.AverageAwayTime = (t.ActiveDays.Any() ? new int?((int)(t.ActiveDays.Sum((GetActiveTimeDay @in) => @in.AwayTotalTime.TotalSeconds) / (double)t.ActiveDays.Length)) : ((int?)null));
+			startEndItemViewModel.AverageStartTime = t.ActiveDays.Any() ? (int)t.ActiveDays.Average(day => day.ActiveAverageStartTime.TotalSeconds) : null;
+			startEndItemViewModel.AverageEndTime = t.ActiveDays.Any() ? (int)t.ActiveDays.Average(day => day.ActiveAverageEndTime.TotalSeconds) : null;
+			startEndItemViewModel.AverageActiveTime = t.ActiveDays.Any() ? (int)(t.ActiveDays.Sum(day => day.ActiveTotalTime.TotalSeconds) / t.ActiveDays.Length) : null;
+			startEndItemViewModel.AverageAwayTime = t.ActiveDays.Any() ? (int)(t.ActiveDays.Sum(day => day.AwayTotalTime.TotalSeconds) / t.ActiveDays.Length) : null;
 			// Averages each day's own start-to-end duration, so it can differ from the span
 			// between AverageStartTime and AverageEndTime.
-			result2.Duration = (t.ActiveDays.Any() ? ((int?)t.ActiveDays.Average((GetActiveTimeDay rt) => RangeService.GetDuration(rt.ActiveAverageStartTime, rt.ActiveAverageEndTime))) : ((int?)null));
-			StartEndItemViewModel startEndItemViewModel = result2;
+			startEndItemViewModel.Duration = t.ActiveDays.Any() ? (int?)t.ActiveDays.Average(day => RangeService.GetDuration(day.ActiveAverageStartTime, day.ActiveAverageEndTime)) : null;
 			// Expected values apply only when the group maps to a single user; otherwise they stay
 			// null.
 			int? userIdFromGroupId = GetUserIdFromGroupId(startEndItemViewModel.GroupId, groupBy);
@@ -45,8 +44,8 @@ public class StartEndViewModel
 			{
 				startEndItemViewModel.ExpectedStartTime = requiredPresence.Item1;
 				startEndItemViewModel.ExpectedEndTime = requiredPresence.Item2;
-				startEndItemViewModel.DaysEarlyLeave = ((!t.WorkedWorkDays.Any()) ? ((int?)null) : new int?(StartEndViewModelHelper.GetTotalEarlyLeave(t.WorkedWorkDays, requiredPresence.Item2.Value)));
-				startEndItemViewModel.DaysLateForWork = ((!t.WorkedWorkDays.Any()) ? ((int?)null) : new int?(StartEndViewModelHelper.GetTotalLateForWork(t.WorkedWorkDays, requiredPresence.Item1.Value)));
+				startEndItemViewModel.DaysEarlyLeave = !t.WorkedWorkDays.Any() ? null : StartEndViewModelHelper.GetTotalEarlyLeave(t.WorkedWorkDays, requiredPresence.Item2.Value);
+				startEndItemViewModel.DaysLateForWork = !t.WorkedWorkDays.Any() ? null : StartEndViewModelHelper.GetTotalLateForWork(t.WorkedWorkDays, requiredPresence.Item1.Value);
 			}
 			return startEndItemViewModel;
 		});
@@ -85,18 +84,18 @@ public class StartEndViewModel
 			return new StartEndHeaderViewModel();
 		}
 		// Only rows with data are averaged, so their .Value accesses cannot hit null.
-		StartEndItemViewModel[] array = itemsArray.Where((StartEndItemViewModel r) => r.DataExists).ToArray();
-		if (array.Length == 0)
+		StartEndItemViewModel[] itemsWithData = itemsArray.Where(item => item.DataExists).ToArray();
+		if (itemsWithData.Length == 0)
 		{
 			return new StartEndHeaderViewModel();
 		}
 		StartEndHeaderViewModel startEndHeaderViewModel = new StartEndHeaderViewModel
 		{
-			AverageStartTime = (int)array.Average((StartEndItemViewModel t) => t.AverageStartTime.Value),
-			AverageEndTime = (int)array.Average((StartEndItemViewModel x) => x.AverageEndTime.Value),
+			AverageStartTime = (int)itemsWithData.Average(item => item.AverageStartTime.Value),
+			AverageEndTime = (int)itemsWithData.Average(item => item.AverageEndTime.Value),
 			AverageStartTimeOk = true,
 			AverageEndTimeOk = true,
-			AverageDuration = (int)array.Average((StartEndItemViewModel ad) => ad.Duration.Value),
+			AverageDuration = (int)itemsWithData.Average(item => item.Duration.Value),
 			AverageDurationOk = true
 		};
 		if (!canEnableRequiredPresence)
@@ -106,8 +105,8 @@ public class StartEndViewModel
 		startEndHeaderViewModel.RequiredPresenceEnabled = true;
 		// Nullable Sum skips null rows; if every row is null the total is 0, so TotalEarlyLeaveOk
 		// becomes true.
-		startEndHeaderViewModel.TotalEarlyLeave = itemsArray.Sum((StartEndItemViewModel by) => by.DaysEarlyLeave);
-		startEndHeaderViewModel.TotalLateForWork = itemsArray.Sum((StartEndItemViewModel cb) => cb.DaysLateForWork);
+		startEndHeaderViewModel.TotalEarlyLeave = itemsArray.Sum(item => item.DaysEarlyLeave);
+		startEndHeaderViewModel.TotalLateForWork = itemsArray.Sum(item => item.DaysLateForWork);
 		startEndHeaderViewModel.TotalEarlyLeaveOk = startEndHeaderViewModel.TotalEarlyLeave == 0;
 		startEndHeaderViewModel.TotalLateForWorkOk = startEndHeaderViewModel.TotalLateForWork == 0;
 		return startEndHeaderViewModel;

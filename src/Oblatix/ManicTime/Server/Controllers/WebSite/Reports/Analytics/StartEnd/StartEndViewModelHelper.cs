@@ -13,7 +13,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.StartEn
 		/// </summary>
 		public static int GetTotalEarlyLeave(IEnumerable<GetActiveTimeDay> activeDays, int requiredPresenceTo)
 		{
-			return activeDays.Count((GetActiveTimeDay a) => a.ActiveAverageEndTime.TotalSeconds < (double)requiredPresenceTo);
+			return activeDays.Count(a => a.ActiveAverageEndTime.TotalSeconds < requiredPresenceTo);
 		}
 
 		/// <summary>
@@ -22,7 +22,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.StartEn
 		/// </summary>
 		public static int GetTotalLateForWork(IEnumerable<GetActiveTimeDay> activeDays, int requiredPresenceFrom)
 		{
-			return activeDays.Count((GetActiveTimeDay a) => a.ActiveAverageStartTime.TotalSeconds > (double)requiredPresenceFrom);
+			return activeDays.Count(a => a.ActiveAverageStartTime.TotalSeconds > requiredPresenceFrom);
 		}
 	}
 }
