@@ -38,7 +38,7 @@ public class TotalHoursDetailsViewModel
 
         var activeTimeDayViewModels = allDays.Select(a =>
             {
-                var task = new TotalHoursDetailsViewModel
+                var viewModel = new TotalHoursDetailsViewModel
                 {
                     Date = a.StartDateTime(),
                     IsWorkFreeDay = rangeService.IsWorkFreeDay(a),
@@ -49,17 +49,17 @@ public class TotalHoursDetailsViewModel
                 // apart from a tracked day that sums to nothing.
                 if (!activeDays.Any(f => f.Day == a))
                 {
-                    task.TotalWorkTime = null;
+                    viewModel.TotalWorkTime = null;
                 }
                 else
                 {
-                    task.TotalWorkTime = activeDays.Where(t => t.Day == a).Sum(u => RangeService.GetTotalWorkTime(u, activeTimeSource));
+                    viewModel.TotalWorkTime = activeDays.Where(t => t.Day == a).Sum(u => RangeService.GetTotalWorkTime(u, activeTimeSource));
                 }
 
                 // The same expected seconds go on every row, weekends and work-free days included;
                 // for example, 7.5 hours becomes 27000.
-                task.ExpectedWorkTime = Convert.ToInt32(TimeSpan.FromHours(expectedUserWorkHours).TotalSeconds);
-                return task;
+                viewModel.ExpectedWorkTime = Convert.ToInt32(TimeSpan.FromHours(expectedUserWorkHours).TotalSeconds);
+                return viewModel;
             })
             .ToArray();
         return activeTimeDayViewModels;

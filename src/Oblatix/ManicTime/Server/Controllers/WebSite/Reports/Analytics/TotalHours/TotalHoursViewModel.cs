@@ -38,7 +38,7 @@ public class TotalHoursViewModel
         var activeTimeGroupedByOwners = result.Groups
                                               .Select(a =>
                                                   {
-                                                      var task = new TotalHoursViewModel
+                                                      var viewModel = new TotalHoursViewModel
                                                       {
                                                           GroupId = a.GroupId,
                                                           GroupName = a.GroupName
@@ -49,17 +49,17 @@ public class TotalHoursViewModel
                                                       // of zero hours against a target.
                                                       if (!a.ActiveDays.Any())
                                                       {
-                                                          return task;
+                                                          return viewModel;
                                                       }
 
-                                                      task.TotalWorkTime = a.ActiveDays
+                                                      viewModel.TotalWorkTime = a.ActiveDays
                                                                             .Sum(d => RangeService.GetTotalWorkTime(d, activeTimeSource));
                                                       // Each active day adds its count of active users, so
                                                       // this is person-days: three users active on two
                                                       // days give 6.
-                                                      task.TotalWorkDays = a.ActiveDays.Sum(f => f.NoOfActiveUsers);
-                                                      task.ExpectedWorkTime = expectedWorkTime;
-                                                      return task;
+                                                      viewModel.TotalWorkDays = a.ActiveDays.Sum(f => f.NoOfActiveUsers);
+                                                      viewModel.ExpectedWorkTime = expectedWorkTime;
+                                                      return viewModel;
                                                   }
                                               )
                                               .ToArray();
