@@ -25,46 +25,46 @@ public record WorkTimeline(
     {
         // Overlapping intervals are joined first, then sorted by start.
         static IEnumerable<Interval<DateTimeSeconds>> GetJoinedOrderedIntervals(
-            IEnumerable<ActivityTime> a)
+            IEnumerable<ActivityTime> activityTimes)
         {
-            return a.Select(c => Interval.Create(c.StartTime, c.EndTime))
+            return activityTimes.Select(c => Interval.Create(c.StartTime, c.EndTime))
                 .JoinIntervals(d => d.Start)
                 .OrderBy(d => d.Start);
         }
 
         // Returns null when this schema does not count toward active time under the settings. The
         // timeline then has no active intervals.
-        static Func<ActivityTime, bool>? GetIsActive(string a, ServerActiveTimeSettings? c)
+        static Func<ActivityTime, bool>? GetIsActive(string schemaName, ServerActiveTimeSettings? settings)
         {
-            if (a == ChangeLogSchemas.ComputerUsage.Type.Name)
+            if (schemaName == ChangeLogSchemas.ComputerUsage.Type.Name)
             {
                 // The settings must not be null for computer usage and tag timelines, or this line
                 // throws.
-                var source = c!.Source;
+                var source = settings!.Source;
                 if (source is ActiveTimeSource.ComputerUsageDetailed or ActiveTimeSource.Both)
                 {
                     return d => d.IsActive != false;
                 }
             }
-            if (a == ChangeLogSchemas.Tag.Type.Name)
+            if (schemaName == ChangeLogSchemas.Tag.Type.Name)
             {
-                var source2 = c!.Source;
-                if (source2 is ActiveTimeSource.Tag or ActiveTimeSource.Both)
+                var source = settings!.Source;
+                if (source is ActiveTimeSource.Tag or ActiveTimeSource.Both)
                 {
-                    if (c.Type == ActiveTagsType.AllTags)
+                    if (settings.Type == ActiveTagsType.AllTags)
                     {
                         return _ => true;
                     }
-                    if(c.Type == ActiveTagsType.OnlyFollowing)
+                    if(settings.Type == ActiveTagsType.OnlyFollowing)
                     {
                         // Tag names are matched by prefix, ignoring case, so "Meet" matches
                         // "Meeting". An empty tag list makes no tag active.
-                        return t => c.Tags.Any(f => t.Name.StartsWith(f, StringComparison.OrdinalIgnoreCase));
+                        return t => settings.Tags.Any(f => t.Name.StartsWith(f, StringComparison.OrdinalIgnoreCase));
                     }
-                    if (c.Type == ActiveTagsType.AllExceptFollowing)
+                    if (settings.Type == ActiveTagsType.AllExceptFollowing)
                     {
                         // An empty tag list makes every tag active.
-                        return x => c.Tags.All(f => !x.Name.StartsWith(f, StringComparison.OrdinalIgnoreCase));
+                        return x => settings.Tags.All(f => !x.Name.StartsWith(f, StringComparison.OrdinalIgnoreCase));
                     }
                 }
             }
