@@ -88,12 +88,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Today
                 
                 // Reached only in the Leave state, so the inner First finds the user's first leave;
                 // Single still throws if the leave type id is unknown.
-                var leaveTypeId = viewModel.UserDayState == UserDayState.Leave
+                var userLeaveType = viewModel.UserDayState == UserDayState.Leave
                     ? leaveTypes.Single(leaveType => leaveType.Id == leaves.First(userLeave => userLeave.UserId.ToString() == group.GroupId).LeaveTypeId)
                     : null;
                 
-                viewModel.LeaveColor = leaveTypeId?.Color;
-                viewModel.LeaveType = leaveTypeId?.Name;
+                viewModel.LeaveColor = userLeaveType?.Color;
+                viewModel.LeaveType = userLeaveType?.Name;
                 var (expectedStart, expectedEnd) = CustomWorkTimeSettingsHelper.GetRequiredPresenceForUser(int.Parse(group.GroupId), requiredPresenceFrom, null, expectedPresenceByUser);
 
                 // Expected end is read but not applied here, so ExpectedEndTime stays null.
