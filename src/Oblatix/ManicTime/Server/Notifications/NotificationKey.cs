@@ -9,7 +9,7 @@ public static class NotificationKey
     /// </summary>
     public static string Format(int? userId, string notificationKey)
     {
-        string formattedUrl = HashHelper.GetHashAsBase32String(notificationKey.ToUpperInvariant());
-        return $"{userId}/{formattedUrl}";
+        string hashedKey = HashHelper.GetHashAsBase32String(notificationKey.ToUpperInvariant());
+        return $"{userId}/{hashedKey}";
     }
 }
