@@ -27,7 +27,7 @@ namespace Oblatix.ManicTime.Server
         /// </summary>
         public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
         {
-            var timelineInfo = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            var timelineInfo = await GetTimelineInfoAsync(timelineKey, cancellationToken).ConfigureAwait(false);
             return timelineInfo == null 
                 ? $"Error on timeline {timelineKey}. {ex}"
                 : $"Error on timeline {timelineInfo.Item1}, {timelineInfo.Item2}, {timelineInfo.Item3}, {timelineInfo.Item4}. {ex}";
@@ -37,7 +37,7 @@ namespace Oblatix.ManicTime.Server
         /// Returns key, owner display name, device name and schema type name, or null; lookup
         /// errors are logged and swallowed so building the message never throws.
         /// </summary>
-        private async Task<Tuple<string, string, string, string>> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+        private async Task<Tuple<string, string, string, string>> GetTimelineInfoAsync(string timelineKey, CancellationToken cancellationToken)
         {
             try
             {
