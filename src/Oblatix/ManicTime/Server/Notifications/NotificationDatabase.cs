@@ -69,8 +69,8 @@ public class NotificationDatabase :
 
             // Returns null both when the id is missing and when it belongs to another user, so
             // callers cannot tell the two apart.
-            if (document is null == false &&
-                (Tenant.UserId is not null == false ||
+            if (document is not null &&
+                (Tenant.UserId is null ||
                  document.UserId == Tenant.UserId))
             {
                 return document.CreateNotification();
@@ -131,13 +131,8 @@ public class NotificationDatabase :
                     {
                         // An update whose id is absent or owned by another user is reported as a
                         // concurrency failure, never as a permission error.
-                        if (notificationsBefore.TryGetValue(notification.Id, out Notification notificationBefore) &&
-                            (tenantId.HasValue
-                                ? notificationBefore.UserId == tenantId
-                                : true))
-                        {
-                        }
-                        else
+                        if (!notificationsBefore.TryGetValue(notification.Id, out Notification notificationBefore) ||
+                            (tenantId.HasValue && notificationBefore.UserId != tenantId))
                         {
                             throw new DBConcurrencyException($"Notification {notification.Id} not found");
                         }
