@@ -59,7 +59,7 @@ internal static class TripleDesCipher
     {
         if (_getKeyFunc == null || _getIvFunc == null)
         {
-            throw new InvalidOperationException("Obfuscation.Initialize(byte[] key, byte[] iv) must be called prior.");
+            throw new InvalidOperationException("SetKeyProvider and SetIvProvider must be called prior.");
         }
     }
 }
