@@ -19,8 +19,7 @@ namespace Oblatix.ManicTime.Shared.ConsoleWriting
             // write.
             lock (_syncRoot)
             {
-                if ((entryType != ConsoleWriterEntryType.Error && entryType != ConsoleWriterEntryType.Information)
-                   )
+                if (entryType != ConsoleWriterEntryType.Error && entryType != ConsoleWriterEntryType.Information)
                 {
                     return;
                 }
