@@ -1,12 +1,5 @@
 namespace Oblatix.ManicTime.Shared.DocumentDb;
 
-public enum DocumentDatabaseBatchCommandType
-{
-    Create,
-    Update,
-    Delete
-}
-
 public record DocumentDatabaseBatchCommand<T>(DocumentDatabaseBatchCommandType Type, T Document);
 
 public static class DocumentDatabaseBatchCommand

@@ -29,7 +29,7 @@ public abstract class DocumentStore<T> : IDocumentDatabase
             .Create<T>()
             .SetDocumentType(_documentType)
             .SetId(a => _getId(a), autoGenerate: false)
-            .SetUpdateDocumentMetadata((a, c) => _withId == null ? a : _withId(a, Convert.ToInt32(c.Id)));
+            .SetUpdateDocumentMetadata((document, metadata) => _withId == null ? document : _withId(document, Convert.ToInt32(metadata.Id)));
 
         _documentDatabase = _factory.Create(
             DocumentDatabaseWithCachingConfiguration.Create(

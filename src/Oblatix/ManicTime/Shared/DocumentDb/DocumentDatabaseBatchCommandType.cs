@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Shared.DocumentDb;
+
+public enum DocumentDatabaseBatchCommandType
+{
+    Create,
+    Update,
+    Delete
+}
