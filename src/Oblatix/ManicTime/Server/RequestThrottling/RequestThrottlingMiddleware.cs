@@ -16,7 +16,7 @@ namespace Oblatix.ManicTime.Server.RequestThrottling
 		private readonly GlobalAppSettings _appSettings;
 		private readonly object _syncRoot = new();
 		private string _rulesJson;
-		private ThrottledRuleQueue[] _rules = Array.Empty<ThrottledRuleQueue>();
+		private ThrottledRuleQueue[] _ruleQueues = Array.Empty<ThrottledRuleQueue>();
 
 		public RequestThrottlingMiddleware(RequestDelegate next, GlobalAppSettings appSettings)
 		{
@@ -31,9 +31,9 @@ namespace Oblatix.ManicTime.Server.RequestThrottling
 			var entered = new List<ThrottledRuleQueue>();
 			try
 			{
-				foreach (var rule in GetRules(throttling).Where(r => r.Matches(request)))
+				foreach (var queue in GetRuleQueues(throttling).Where(q => q.Matches(request)))
 				{
-					if (!await rule.EnterAsync(request, context.RequestAborted).ConfigureAwait(false))
+					if (!await queue.EnterAsync(request, context.RequestAborted).ConfigureAwait(false))
 					{
 						var minRetryAfter = throttling.MinRetryAfter ?? 1;
 						var maxRetryAfter = Math.Max(minRetryAfter, throttling.MaxRetryAfter ?? 10);
@@ -42,18 +42,18 @@ namespace Oblatix.ManicTime.Server.RequestThrottling
 						return;
 					}
 
-					entered.Add(rule);
+					entered.Add(queue);
 				}
 
 				await _next(context).ConfigureAwait(false);
 			}
 			finally
 			{
-				entered.ForEach(rule => rule.Leave(request));
+				entered.ForEach(queue => queue.Leave(request));
 			}
 		}
 
-		private ThrottledRuleQueue[] GetRules(Throttling throttling)
+		private ThrottledRuleQueue[] GetRuleQueues(Throttling throttling)
 		{
 			var rulesJson = throttling?.ToJson();
 			lock (_syncRoot)
@@ -61,10 +61,10 @@ namespace Oblatix.ManicTime.Server.RequestThrottling
 				if (rulesJson != _rulesJson)
 				{
 					_rulesJson = rulesJson;
-					_rules = CreateRules(throttling).Select(rule => new ThrottledRuleQueue(rule)).ToArray();
+					_ruleQueues = CreateRules(throttling).Select(rule => new ThrottledRuleQueue(rule)).ToArray();
 				}
 
-				return _rules;
+				return _ruleQueues;
 			}
 		}
 
