@@ -4,8 +4,7 @@ using Oblatix.ManicTime.Shared.AppSettings;
 namespace Oblatix.ManicTime.Server;
 
 /// <summary>
-/// Typed readers over the settings; each gives the default that its callers imply when the key is
-/// missing.
+/// Typed readers over the settings; each gives its default when the key is missing.
 /// </summary>
 public static class GlobalAppSettingsExtensions
 {

@@ -42,14 +42,14 @@ public static class CustomWorkTimeSettingsHelper
     public static int? GetExpectedDurationForUser(int userId, Dictionary<int, int> expectedWorkHoursByUser)
         => expectedWorkHoursByUser.TryGetValue(userId, out var seconds) ? seconds : null;
 
-    private static Dictionary<int, T> GetByUser<T>(IAppSettingsReader settings, Func<CustomWorkTimeSetting, bool> sets, Func<CustomWorkTimeSetting, T> value)
+    private static Dictionary<int, T> GetByUser<T>(IAppSettingsReader settings, Func<CustomWorkTimeSetting, bool> applies, Func<CustomWorkTimeSetting, T> getValue)
     {
         var byUser = new Dictionary<int, T>();
-        foreach (var customWorkTime in settings.GetWorkTimeCustomWorkTime().Where(sets))
+        foreach (var customWorkTime in settings.GetWorkTimeCustomWorkTime().Where(applies))
         {
             foreach (var userId in customWorkTime.UserIds)
             {
-                byUser[userId] = value(customWorkTime);
+                byUser[userId] = getValue(customWorkTime);
             }
         }
 
