@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.Invoicing;
 
 namespace Oblatix.ManicTime.Server.Notifications;
@@ -16,7 +17,7 @@ public class NotificationsSavedSubject : IObserver<NotificationsSaved>, IObserva
             _observers.Add(observer);
         }
 
-        return new Shared.AsyncHelpers.AsyncLock.Releaser(() =>
+        return new AsyncLock.Releaser(() =>
         {
             lock (_observers)
             {

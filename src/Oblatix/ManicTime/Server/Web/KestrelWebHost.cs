@@ -30,11 +30,11 @@ public class KestrelWebHost : IWebHost, IDisposable
     {
         _host = new HostBuilder()
             .UseContentRoot(Directory.GetCurrentDirectory())
-            .ConfigureAppConfiguration(configuration =>
+            .ConfigureAppConfiguration(configurationBuilder =>
             {
                 foreach (var file in configurationFiles)
                 {
-                    configuration.AddJsonFile(file, optional: true);
+                    configurationBuilder.AddJsonFile(file, optional: true);
                 }
             })
             .ConfigureLogging(logging => logging.AddConsole())

@@ -38,10 +38,10 @@ public class Startup
         services.Configure<AppInsightsSamplingSettings>(_configuration.GetSection("ApplicationInsights:Sampling"));
     }
 
-    public void Configure(IApplicationBuilder app, WebHostConfiguration configuration)
+    public void Configure(IApplicationBuilder app, WebHostConfiguration webHostConfiguration)
     {
         app.ConfigureAppInsights();
-        app.UsePathBase(configuration.PathBase);
+        app.UsePathBase(webHostConfiguration.PathBase);
         app.Use(async (context, next) =>
         {
             try

@@ -15,6 +15,7 @@ using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Invoicing;
 
 namespace Oblatix.ManicTime.Server.Web;
 
@@ -41,7 +42,7 @@ public class WebModule : Module
         builder.RegisterType<WorkFreeDaysService>().AsSelf().As<IDocumentDatabase>().SingleInstance();
         builder.RegisterType<ServerRoleDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
         builder.RegisterType<LeaveService>().SingleInstance();
-        builder.RegisterType<NotificationsSavedSubject>().As<IObserver<Shared.Invoicing.NotificationsSaved>, IObservable<Shared.Invoicing.NotificationsSaved>>().SingleInstance();
+        builder.RegisterType<NotificationsSavedSubject>().As<IObserver<NotificationsSaved>, IObservable<NotificationsSaved>>().SingleInstance();
         builder.RegisterType<ErrorHelper>().SingleInstance();
 
         // Users

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Host;
+using Oblatix.ManicTime.Shared.AsyncHelpers;
 
 namespace Oblatix.ManicTime.Shared.Multitenancy;
 
@@ -25,6 +26,6 @@ public class TenantAccessor
     {
         var previous = ScopeTenant.Value;
         ScopeTenant.Value = tenant;
-        return new AsyncHelpers.AsyncLock.Releaser(() => ScopeTenant.Value = previous);
+        return new AsyncLock.Releaser(() => ScopeTenant.Value = previous);
     }
 }
