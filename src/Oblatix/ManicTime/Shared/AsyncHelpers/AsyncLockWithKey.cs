@@ -6,7 +6,7 @@ namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 public class AsyncLockWithKey
 {
     private readonly bool _removeUnused;
-    private readonly Dictionary<string, (SemaphoreSlim Semaphore, int Users)> _locks = new();
+    private readonly Dictionary<string, (SemaphoreSlim Semaphore, int Holders)> _locks = new();
 
     public AsyncLockWithKey(bool removeUnused)
     {
@@ -18,8 +18,8 @@ public class AsyncLockWithKey
         SemaphoreSlim semaphore;
         lock (_locks)
         {
-            var entry = _locks.TryGetValue(key, out var found) ? found : (Semaphore: new SemaphoreSlim(1, 1), Users: 0);
-            _locks[key] = (entry.Semaphore, entry.Users + 1);
+            var entry = _locks.TryGetValue(key, out var found) ? found : (Semaphore: new SemaphoreSlim(1, 1), Holders: 0);
+            _locks[key] = (entry.Semaphore, entry.Holders + 1);
             semaphore = entry.Semaphore;
         }
 
@@ -45,13 +45,13 @@ public class AsyncLockWithKey
         lock (_locks)
         {
             var entry = _locks[key];
-            if (entry.Users == 1 && _removeUnused)
+            if (entry.Holders == 1 && _removeUnused)
             {
                 _locks.Remove(key);
             }
             else
             {
-                _locks[key] = (entry.Semaphore, entry.Users - 1);
+                _locks[key] = (entry.Semaphore, entry.Holders - 1);
             }
         }
     }

@@ -10,7 +10,7 @@ namespace Oblatix.ManicTime.Shared.Data.Sqlite;
 /// </summary>
 public class ServerDatabase
 {
-    private static readonly HashSet<string> CreatedSchemas = new();
+    private static readonly HashSet<string> FilesWithSchema = new();
 
     private const string Schema = """
         CREATE TABLE IF NOT EXISTS Users (
@@ -59,9 +59,9 @@ public class ServerDatabase
         }.ToString());
         connection.Open();
 
-        lock (CreatedSchemas)
+        lock (FilesWithSchema)
         {
-            if (CreatedSchemas.Add(filePath))
+            if (FilesWithSchema.Add(filePath))
             {
                 Execute(connection, Schema);
             }

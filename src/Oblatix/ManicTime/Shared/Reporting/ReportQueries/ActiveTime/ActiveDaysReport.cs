@@ -57,14 +57,14 @@ public class ActiveDaysReport
                 WorkTimelineGrouping.ByUser));
 
             var groups = summariesByUser
-                .Select(a =>
+                .Select(userSummaries =>
                 {
-                    var activeDays = a.Value.Where(c => c.ActiveTimes.Any()).ToArray();
+                    var activeDays = userSummaries.Value.Where(day => day.ActiveTimes.Any()).ToArray();
                     return new ActiveDaysGroupViewModel(
-                        a.Key.ToString(),
-                        users.FirstOrDefault(c => c.UserId == a.Key)?.DisplayName,
-                        activeDays.Select(c => CreateDay(c, dayStartShift)).ToArray(),
-                        activeDays.Where(c => c.ShouldBeAtWork).Select(c => CreateDay(c, dayStartShift)).ToArray());
+                        userSummaries.Key.ToString(),
+                        users.FirstOrDefault(user => user.UserId == userSummaries.Key)?.DisplayName,
+                        activeDays.Select(day => CreateDay(day, dayStartShift)).ToArray(),
+                        activeDays.Where(day => day.ShouldBeAtWork).Select(day => CreateDay(day, dayStartShift)).ToArray());
                 })
                 .ToArray();
 
