@@ -47,14 +47,14 @@ public class NotificationDatabase :
         using (Profiler.Task("NotificationDocumentDatabase.GetAll"))
         {
             // Read once so the filter compares every document against the same user.
-            int? tenant = Tenant.UserId;
+            int? tenantId = Tenant.UserId;
             NotificationDto[] documents = await _documentDatabase.GetAllAsync(cancellationToken)
                 .ConfigureAwait(false);
 
             return documents
                 .Where(a =>
-                    tenant.HasValue == false ||
-                    (a.UserId == tenant))
+                    !tenantId.HasValue ||
+                    (a.UserId == tenantId))
                 .Select(a => a.CreateNotification())
                 .ToArray();
         }
