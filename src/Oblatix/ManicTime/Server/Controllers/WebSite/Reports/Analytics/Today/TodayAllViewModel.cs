@@ -149,8 +149,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Today
 
             // Activity within the last ten minutes counts as still active and reports zero
             // seconds.
-            var now = DateTime.Now.AddMinutes(-10);
-            if (now < lastActiveTime)
+            var tenMinutesAgo = DateTime.Now.AddMinutes(-10);
+            if (tenMinutesAgo < lastActiveTime)
             {
                 return 0;
             }
