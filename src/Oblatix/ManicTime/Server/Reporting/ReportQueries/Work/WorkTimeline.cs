@@ -20,7 +20,7 @@ public record WorkTimeline(
     WorkTimelineTimes Times)
 {
     public static WorkTimeline Create(ActivityTimeTimeline timeline,
-        TimeSpanHours daysStartShift,
+        TimeSpanHours dayStartShift,
         ServerActiveTimeSettings activeTimeSettings)
     {
         // Overlapping intervals are joined first, then sorted by start.
@@ -89,8 +89,8 @@ public record WorkTimeline(
             timeline.EnvironmentId,
             timeline.SchemaName,
             new WorkTimelineTimes(
-                timeline.FirstActivityStartTime.VirtualStartDate(daysStartShift),
-                timeline.LastActivityEndTime.VirtualEndDate(daysStartShift),
+                timeline.FirstActivityStartTime.VirtualStartDate(dayStartShift),
+                timeline.LastActivityEndTime.VirtualEndDate(dayStartShift),
                 activeIntervals,
                 taggedIntervals));
     }
