@@ -193,9 +193,7 @@ public class NotificationDatabase :
                     .Distinct()
                     .Select(a => documentsBefore.GetValueOrDefault(a))
                     .Where(a => a is not null &&
-                        (tenantId.HasValue
-                            ? a.UserId == tenantId
-                            : true))
+                        (!tenantId.HasValue || a.UserId == tenantId))
                     .ToArray();
 
                 DocumentDatabaseBatchCommand<NotificationDto>[] batchCommands = notificationsBefore
